@@ -127,9 +127,9 @@ public class ThreeJsRenderer
             {
                 id = v.Id,
                 label = string.IsNullOrEmpty(v.Label) ? $"V{v.Id}" : v.Label,
-                x = pos.X,
-                y = pos.Y,
-                z = pos.Z,
+                x = pos.x,
+                y = pos.y,
+                z = pos.z,
                 degree = degree,
                 community = community,
                 centrality = cent,

@@ -365,7 +365,7 @@ public partial class GroupedGraphTools
         // machines cannot.
         return System.Security.Cryptography.ProtectedData.Unprotect(
             encryptedData,
-            entropy: null,
+            optionalEntropy: null,
             scope: System.Security.Cryptography.DataProtectionScope.LocalMachine);
     }
 

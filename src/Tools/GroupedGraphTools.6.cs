@@ -139,7 +139,7 @@ public partial class GroupedGraphTools
     /// <summary>
     /// Masks a license key for display, showing only first and last segments.
     /// </summary>
-    private string MaskLicenseKey(string key)
+    internal static string MaskLicenseKey(string key)
     {
         // Null and empty keys both give "N/A", never an empty string.
         if (string.IsNullOrEmpty(key))

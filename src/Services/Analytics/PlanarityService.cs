@@ -274,11 +274,11 @@ public class PlanarityService
         var K5Pattern = CreateCompleteGraph(5);
         var K33Pattern = CreateCompleteBipartiteGraph(3, 3);
         
-        // Pass timeout to HasMinor to allow proper search with early termination
-        const int minorSearchTimeoutMs = 30;
+        // Each minor search may run for up to 30 seconds before it gives up.
+        const int minorSearchTimeoutSeconds = 30;
         
         // K₅ is tried before K₃,₃, so when both minors exist the result reports K₅.
-        var k5Result = _contraction.HasMinor(graph, K5Pattern, minorSearchTimeoutMs);
+        var k5Result = _contraction.HasMinor(graph, K5Pattern, minorSearchTimeoutSeconds);
         if (k5Result.HasMinor)
         {
             result.IsPlanar = false;
@@ -288,7 +288,7 @@ public class PlanarityService
             return result;
         }
         
-        var k33Result = _contraction.HasMinor(graph, K33Pattern, minorSearchTimeoutMs);
+        var k33Result = _contraction.HasMinor(graph, K33Pattern, minorSearchTimeoutSeconds);
         if (k33Result.HasMinor)
         {
             result.IsPlanar = false;
@@ -329,7 +329,7 @@ public class PlanarityService
         if (graph.VertexCount <= 15)
         {
             var k4 = CreateCompleteGraph(4);
-            var k4Result = _contraction.HasMinor(graph, k4, timeoutMs: 30);
+            var k4Result = _contraction.HasMinor(graph, k4, timeoutSeconds: 30);
             if (k4Result.HasMinor)
             {
                 result.IsPlanar = false;
@@ -340,7 +340,7 @@ public class PlanarityService
             }
             
             var k23 = CreateCompleteBipartiteGraph(2, 3);
-            var k23Result = _contraction.HasMinor(graph, k23, timeoutMs: 30);
+            var k23Result = _contraction.HasMinor(graph, k23, timeoutSeconds: 30);
             if (k23Result.HasMinor)
             {
                 result.IsPlanar = false;
@@ -369,7 +369,7 @@ public class PlanarityService
         if (graph.VertexCount <= 15)
         {
             var k4 = CreateCompleteGraph(4);
-            var result = _contraction.HasMinor(graph, k4, timeoutMs: 30);
+            var result = _contraction.HasMinor(graph, k4, timeoutSeconds: 30);
             if (result.HasMinor)
             {
                 return (false, "Contains K₄ minor - not series-parallel");
@@ -479,7 +479,7 @@ public class PlanarityService
     public (bool Found, string Type, Dictionary<int, List<int>>? BranchSets) FindKuratowskiSubgraph(Graph graph)
     {
         // The search is capped at 15 vertices because each minor search is bounded only by its 30
-        // ms timeout.
+        // second timeout.
         if (graph.VertexCount > 15)
         {
             return (false, "Graph too large for Kuratowski subgraph search", null);
@@ -487,7 +487,7 @@ public class PlanarityService
         
         // Try to find K5
         var K5Pattern = CreateCompleteGraph(5);
-        var k5Result = _contraction.HasMinor(graph, K5Pattern, timeoutMs: 30);
+        var k5Result = _contraction.HasMinor(graph, K5Pattern, timeoutSeconds: 30);
         if (k5Result.HasMinor)
         {
             return (true, "K₅", k5Result.BranchSets);
@@ -495,7 +495,7 @@ public class PlanarityService
         
         // Try to find K3,3
         var K33Pattern = CreateCompleteBipartiteGraph(3, 3);
-        var k33Result = _contraction.HasMinor(graph, K33Pattern, timeoutMs: 30);
+        var k33Result = _contraction.HasMinor(graph, K33Pattern, timeoutSeconds: 30);
         if (k33Result.HasMinor)
         {
             return (true, "K₃,₃", k33Result.BranchSets);

@@ -15,6 +15,7 @@ public class KeygenClient
     private readonly string _accountSlug;
     private readonly string _productId;  
     private readonly string _policyId;
+    private readonly string _apiUrl;
     private readonly RestClient _client;
     private readonly ILogger<KeygenClient> _logger;
 
@@ -26,8 +27,9 @@ public class KeygenClient
         _accountSlug = keygenConfig.AccountSlug;
         _productId = keygenConfig.ProductId;
         _policyId = keygenConfig.PolicyId;
+        _apiUrl = keygenConfig.ApiUrl;
         
-        _client = new RestClient($"https://api.keygen.sh/v1/accounts/{_accountSlug}");
+        _client = new RestClient($"{_apiUrl}/accounts/{_accountSlug}");
         _client.AddDefaultHeader("Accept", "application/vnd.api+json");
         _client.AddDefaultHeader("Content-Type", "application/vnd.api+json");
         
@@ -141,7 +143,7 @@ public class KeygenClient
         {
             _logger.LogInformation("Activating device for license: {LicenseId}", licenseId);
 
-            var machineClient = new RestClient($"https://api.keygen.sh/v1/accounts/{_accountSlug}/");
+            var machineClient = new RestClient($"{_apiUrl}/accounts/{_accountSlug}/");
             machineClient.AddDefaultHeader("Accept", "application/vnd.api+json");
             machineClient.AddDefaultHeader("Content-Type", "application/vnd.api+json");
 
@@ -237,7 +239,7 @@ public class KeygenClient
     {
         try
         {
-            var machineClient = new RestClient($"https://api.keygen.sh/v1/accounts/{_accountSlug}/");
+            var machineClient = new RestClient($"{_apiUrl}/accounts/{_accountSlug}/");
             machineClient.AddDefaultHeader("Accept", "application/vnd.api+json");
             
             var request = new RestRequest($"licenses/{licenseId}/machines", Method.Get);
@@ -281,7 +283,7 @@ public class KeygenClient
             _logger.LogDebug("Sending heartbeat for machine: {MachineId}", machineId);
 
             // Use correct Keygen machine ID for ping (not fingerprint)
-            var machineClient = new RestClient($"https://api.keygen.sh/v1/accounts/{_accountSlug}/");
+            var machineClient = new RestClient($"{_apiUrl}/accounts/{_accountSlug}/");
             machineClient.AddDefaultHeader("Accept", "application/vnd.api+json");
             
             // The path takes the service's machine ID, not the fingerprint. Passing a fingerprint
@@ -426,7 +428,7 @@ public class KeygenClient
                 fingerprint.Substring(0, 8));
 
             // Create client to list the license's machines
-            var listClient = new RestClient($"https://api.keygen.sh/v1/accounts/{_accountSlug}/");
+            var listClient = new RestClient($"{_apiUrl}/accounts/{_accountSlug}/");
             listClient.AddDefaultHeader("Accept", "application/vnd.api+json");
             
             var request = new RestRequest($"licenses/{licenseKey}/machines", Method.Get);
@@ -471,7 +473,7 @@ public class KeygenClient
         {
             _logger.LogInformation("Deactivating machine: {MachineId}", machineId);
 
-            var machineClient = new RestClient($"https://api.keygen.sh/v1/accounts/{_accountSlug}/");
+            var machineClient = new RestClient($"{_apiUrl}/accounts/{_accountSlug}/");
             machineClient.AddDefaultHeader("Accept", "application/vnd.api+json");
             
             var request = new RestRequest($"machines/{machineId}", Method.Delete);
