@@ -388,9 +388,11 @@ public class GraphAnalyzer
 
         for (int iter = 0; iter < maxIterations; iter++)
         {
+            // Iterating with A + I instead of A keeps the same leading eigenvector but stops the
+            // iteration from oscillating on bipartite graphs, where -λ is an eigenvalue too.
             for (int i = 0; i < n; i++)
             {
-                xNew[i] = 0;
+                xNew[i] = x[i];
                 for (int j = 0; j < n; j++)
                     xNew[i] += adjMatrix[i, j] * x[j];
             }
@@ -438,9 +440,12 @@ public class GraphAnalyzer
 
         for (int iter = 0; iter < maxIterations; iter++)
         {
+            // Vertices with no out-edges spread their rank evenly over all vertices, so the
+            // values keep summing to 1.
+            double danglingRank = vertexIds.Where(v => outDegrees[v] == 0).Sum(v => pr[v]);
             foreach (var vid in vertexIds)
             {
-                double sum = 0;
+                double sum = danglingRank / n;
                 foreach (var otherVid in vertexIds)
                 {
                     // Each target scans every vertex's neighbour list, which makes one iteration
@@ -451,8 +456,6 @@ public class GraphAnalyzer
                             sum += pr[otherVid] / outDegrees[otherVid];
                     }
                 }
-                // Vertices with no out-edges contribute nothing, so rank mass leaks away and the
-                // values can sum to less than 1.
                 prNew[vid] = (1 - damping) / n + damping * sum;
             }
 
@@ -1186,9 +1189,10 @@ public class GraphAnalyzer
 
         for (int i = 0; i < graph.VertexCount; i++)
         {
-            for (int j = i + 1; j < graph.VertexCount; j++)
+            // A directed graph has a distance for each ordered pair, an undirected one per pair.
+            for (int j = graph.IsDirected ? 0 : i + 1; j < graph.VertexCount; j++)
             {
-                if (!double.IsInfinity(distances[i, j]))
+                if (i != j && !double.IsInfinity(distances[i, j]))
                 {
                     sum += distances[i, j];
                     count++;
@@ -1209,7 +1213,7 @@ public class GraphAnalyzer
 
         for (int i = 0; i < graph.VertexCount; i++)
         {
-            for (int j = i + 1; j < graph.VertexCount; j++)
+            for (int j = graph.IsDirected ? 0 : i + 1; j < graph.VertexCount; j++)
             {
                 if (!double.IsInfinity(distances[i, j]) && distances[i, j] > maxDist)
                     maxDist = distances[i, j];
@@ -2752,15 +2756,9 @@ public class GraphAnalyzer
         if (!graph.Vertices.Any(v => v.Id == targetVertex))
             return result;
 
-        // To find who reaches the target, the search walks edges backward from it.
-        string reverseDirection = direction switch
-        {
-            "out" => "in",
-            "in" => "out",
-            _ => "all"
-        };
-
-        var adjacency = BuildDirectedAdjacencyList(graph, reverseDirection);
+        // To find who reaches the target, the search walks edges backward from it: with "in" the
+        // adjacency list already holds each vertex's predecessors.
+        var adjacency = BuildDirectedAdjacencyList(graph, direction);
         var visited = new HashSet<int> { targetVertex };
         var queue = new Queue<(int vertex, int depth, List<int> path)>();
 

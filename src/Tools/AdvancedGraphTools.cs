@@ -32,8 +32,8 @@ ACTIONS:
 - circulant: Create circulant graph C_n(S) (vertices: int, offsets: int[])
 - triangular_lattice: Create triangular lattice (rows: int, cols: int)
 - ladder: Create ladder graph (rungs: int)
-- mobius_kantor: Create Möbius-Kantor graph - unique (3,8)-cage
-- pappus: Create Pappus graph - unique (3,6)-cage
+- mobius_kantor: Create Möbius-Kantor graph GP(8,3) - cubic, girth 6 (not a cage)
+- pappus: Create Pappus graph - cubic, girth 6 (not a cage)
 - tutte: Create Tutte graph - counterexample to Tait's conjecture
 
 Example: action='hypercube', paramsJson='{""dimension"":4}'
@@ -96,7 +96,7 @@ Example: action='ladder', paramsJson='{""rungs"":5}'")]
                 edges = graph.EdgeCount,
                 dimension,
                 nodesPerSide = 1 << dimension,
-                regularDegree = dimension * (1 << (dimension - 1)),
+                regularDegree = dimension,
                 reason = $"Q_{dimension} has 2^{dimension} = {1 << dimension} vertices. Each vertex is a {dimension}-bit binary string, connected to {dimension} neighbors differing by one bit."
             });
         }
@@ -257,7 +257,7 @@ Example: action='ladder', paramsJson='{""rungs"":5}'")]
             edges = graph.EdgeCount,
             cageProperties = new
             {
-                isCage = true,
+                isCage = false,
                 g = 3,
                 girth = 6,
                 isUnique = false
@@ -279,7 +279,7 @@ Example: action='ladder', paramsJson='{""rungs"":5}'")]
             edges = graph.EdgeCount,
             cageProperties = new
             {
-                isCage = true,
+                isCage = false,
                 g = 3,
                 girth = 6,
                 isUnique = false,

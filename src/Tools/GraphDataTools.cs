@@ -669,16 +669,16 @@ Example: action='export_edgelist', paramsJson='{""graphId"":1,""filePath"":""C:/
         sb.AppendLine("  <key id=\"label\" for=\"node\" attr.name=\"label\" attr.type=\"string\"/>");
         foreach (var key in allNodeKeys)
         {
-            sb.AppendLine($"  <key id=\"v_{key}\" for=\"node\" attr.name=\"{key}\" attr.type=\"string\"/>");
+            sb.AppendLine($"  <key id=\"v_{EscapeXml(key)}\" for=\"node\" attr.name=\"{EscapeXml(key)}\" attr.type=\"string\"/>");
         }
 
         sb.AppendLine("  <key id=\"weight\" for=\"edge\" attr.name=\"weight\" attr.type=\"double\"/>");
         foreach (var key in allEdgeKeys)
         {
-            sb.AppendLine($"  <key id=\"e_{key}\" for=\"edge\" attr.name=\"{key}\" attr.type=\"string\"/>");
+            sb.AppendLine($"  <key id=\"e_{EscapeXml(key)}\" for=\"edge\" attr.name=\"{EscapeXml(key)}\" attr.type=\"string\"/>");
         }
 
-        sb.AppendLine($"  <graph id=\"{graph.Name}\" edgedefault=\"{(graph.IsDirected ? "directed" : "undirected")}\">");
+        sb.AppendLine($"  <graph id=\"{EscapeXml(graph.Name)}\" edgedefault=\"{(graph.IsDirected ? "directed" : "undirected")}\">");
 
         foreach (var vertex in graph.Vertices)
         {
@@ -686,7 +686,7 @@ Example: action='export_edgelist', paramsJson='{""graphId"":1,""filePath"":""C:/
             sb.AppendLine($"      <data key=\"label\">{EscapeXml(vertex.Label ?? "")}</data>");
             foreach (var attr in vertex.Attributes)
             {
-                sb.AppendLine($"      <data key=\"v_{attr.Key}\">{EscapeXml(attr.Value?.ToString() ?? "")}</data>");
+                sb.AppendLine($"      <data key=\"v_{EscapeXml(attr.Key)}\">{EscapeXml(attr.Value?.ToString() ?? "")}</data>");
             }
             sb.AppendLine("    </node>");
         }
@@ -697,7 +697,7 @@ Example: action='export_edgelist', paramsJson='{""graphId"":1,""filePath"":""C:/
             sb.AppendLine($"      <data key=\"weight\">{edge.Weight}</data>");
             foreach (var attr in edge.Attributes)
             {
-                sb.AppendLine($"      <data key=\"e_{attr.Key}\">{EscapeXml(attr.Value?.ToString() ?? "")}</data>");
+                sb.AppendLine($"      <data key=\"e_{EscapeXml(attr.Key)}\">{EscapeXml(attr.Value?.ToString() ?? "")}</data>");
             }
             sb.AppendLine("    </edge>");
         }

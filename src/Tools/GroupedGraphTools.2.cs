@@ -456,19 +456,18 @@ Example: action='traverse_filtered', paramsJson='{""graphId"":1,""sourceVertex""
         var vertices = graph.Vertices.Select(v => v.Id).ToList();
         var n = graph.VertexCount;
         
-        var matrix = new List<List<double>>();
+        var matrix = new List<List<double?>>();
         // The loop bounds come from VertexCount, so the matrix must be at least n by n. Vertex ids
         // are used only as labels and are never used as indices.
         for (var i = 0; i < n; i++)
         {
-            var row = new List<double>();
+            var row = new List<double?>();
             for (var j = 0; j < n; j++)
             {
                 // Copying into nested lists is what lets System.Text.Json serialize the matrix,
-                // since it does not serialize a rectangular double[,]. Distances are written as
-                // they come from the analyzer, so a value standing for "no path" reaches the
-                // client unchanged.
-                row.Add(distances[i, j]);
+                // since it does not serialize a rectangular double[,]. An unreachable pair (infinite
+                // distance, which JSON cannot hold) is written as null.
+                row.Add(double.IsPositiveInfinity(distances[i, j]) ? null : distances[i, j]);
             }
             matrix.Add(row);
         }

@@ -455,7 +455,7 @@ Example: action='analyze', paramsJson='{""graphId"":1}'")]
         }
 
         var n = graph.VertexCount;
-        var vertexIds = graph.Vertices.Select(v => v.Id).OrderBy(id => id).ToList();
+        var vertexIds = graph.Vertices.Select(v => v.Id).ToList(); // the rows follow the stored vertex order
 
         var matrixList = new List<List<double>>();
         for (int i = 0; i < n; i++)
