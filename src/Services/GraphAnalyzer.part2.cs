@@ -1647,10 +1647,9 @@ public class GraphAnalyzer
         for (int i = 0; i < order.Count; i++)
         {
             int vertex = order[i];
-            // Checks the order as a perfect elimination ordering: each vertex's later neighbours
-            // must form a clique. MCS gives the reverse of a PEO, so the later neighbours are the
-            // ones checked.
-            var laterNeighbors = adjSet[vertex].Where(n => order.IndexOf(n) > i).ToList();
+            // MCS gives the reverse of a perfect elimination ordering, in which each vertex's later
+            // neighbours form a clique; so here each vertex's earlier neighbours must form one.
+            var laterNeighbors = adjSet[vertex].Where(n => order.IndexOf(n) < i).ToList();
 
             if (laterNeighbors.Count >= 2)
             {
@@ -2394,7 +2393,8 @@ public class GraphAnalyzer
 
     private bool IsConnectedIgnoringIsolated(Graph graph)
     {
-        var adjList = graph.GetAdjacencyList();
+        // Edge directions are ignored: a directed graph counts when it is weakly connected.
+        var adjList = BuildDirectedAdjacencyList(graph, "all");
         var nonIsolated = graph.Vertices.Where(v => adjList[v.Id].Count > 0).Select(v => v.Id).ToList();
 
         if (nonIsolated.Count <= 1)
@@ -2429,7 +2429,8 @@ public class GraphAnalyzer
         if (graph.VertexCount == 1)
             return (true, false, new List<int> { graph.Vertices.First().Id });
 
-        if (!IsConnected(graph))
+        // A Hamiltonian path needs every vertex joined to the rest, edge directions ignored.
+        if (BuildDirectedAdjacencyList(graph, "all").Values.Any(n => n.Count == 0) || !IsConnectedIgnoringIsolated(graph))
             return (false, true, null);
 
         var adjList = graph.GetAdjacencyList();

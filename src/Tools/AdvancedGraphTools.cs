@@ -1078,7 +1078,7 @@ Example: action='has_perfect_matching', paramsJson='{""graphId"":1}'")]
             success = true,
             graphId,
             matchingSize = result.Size,
-            matching = result.Edges.Select(e => new { from = e.Item1, to = e.Item2, weight = e.Item3 }).ToList(),
+            matching = result.Edges.Select(e => new { from = e.Item1, to = e.Item2, edgeId = e.Item3 }).ToList(),
             vertices = graph.VertexCount,
             isPerfect = result.Size * 2 == graph.VertexCount,
             isOptimal = result.IsOptimal,
@@ -1135,7 +1135,7 @@ Example: action='has_perfect_matching', paramsJson='{""graphId"":1}'")]
             deficiency = result.Deficiency,
             reason = result.Reason,
             isolatedVertices = result.IsolatedVertices,
-            matching = result.Matching?.Edges.Select(e => new { from = e.Item1, to = e.Item2, weight = e.Item3 }).ToList(),
+            matching = result.Matching?.Edges.Select(e => new { from = e.Item1, to = e.Item2, edgeId = e.Item3 }).ToList(),
             note = graph.VertexCount % 2 != 0 ? "Odd number of vertices - perfect matching impossible." :
                    (result.HasPerfect ? $"Perfect matching found covering all {graph.VertexCount} vertices." : result.Reason)
         });

@@ -152,14 +152,14 @@ Example: action='vizing_class', paramsJson='{""graphId"":1}'")]
         {
             success = true,
             graphId,
-            chromaticIndex = result.NumColors,
+            chromaticIndex = result.ChromaticIndex,
             coloring = result.Coloring,
             coloringGrouped,
             vizingClass = result.VizingClass,
             maxDegree = result.MaxDegree,
             edges = graph.EdgeCount,
             reason =
-                $"Edge coloring uses {result.NumColors} colors (chromatic index χ'). " +
+                $"Edge coloring uses {result.NumColors} colors; chromatic index χ' = {result.ChromaticIndex}. " +
                 $"By Vizing's theorem, Δ ≤ χ' ≤ Δ+1. Method: {result.Method}"
         });
     }

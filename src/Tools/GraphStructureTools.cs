@@ -169,7 +169,7 @@ Example: action='graph_center', paramsJson='{""graphId"":1}'")]
             vertices = graph.VertexCount,
             edges = graph.EdgeCount,
             componentCount = components.CommunityCount,
-            treesInForest = graph.VertexCount - components.CommunityCount,
+            treesInForest = components.CommunityCount,
             reason = isForest
                 ? $"Graph is a forest with {components.CommunityCount} tree(s). Total edges = vertices - components."
                 : "Graph contains a cycle and is not a forest.",

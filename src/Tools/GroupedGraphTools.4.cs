@@ -75,7 +75,7 @@ public partial class GroupedGraphTools
             monochromaticCount = monochromaticEdges.Count,
             rainbowCount = rainbowEdges.Count,
             totalTriangleWithMonoOrPoly = totalMonochromatic,
-            hasMonochromatic = totalTriangles - totalMonochromatic,
+            hasMonochromatic = totalMonochromatic > 0,
             interpretation = graph.VertexCount >= 6
                 ? $"R(3,3)=6 implies ≥1 monochromatic triangle"
                 : "n<6: may have 0",
