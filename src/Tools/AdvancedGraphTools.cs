@@ -502,7 +502,7 @@ Example: action='find_kuratowski', paramsJson='{""graphId"":1}'")]
             mapping = map,
             reason = found
                 ? $"Found {type} minor (Kuratowski obstruction). Graph is non-planar."
-                : "No Kuratowski subgraph found. Graph is planar."
+                : type
         });
     }
 
@@ -550,7 +550,8 @@ Example: action='find_kuratowski', paramsJson='{""graphId"":1}'")]
             success = true,
             graphId,
             lowerBound = result.LowerBound,
-            isPlanar = result.LowerBound == 0,
+            // A positive lower bound proves the graph non-planar; a zero bound decides nothing.
+            isPlanar = result.LowerBound > 0 ? false : (bool?)null,
             explanation = result.Explanation,
             formula = "cr(G) ≥ |E|³ / (64|V|²) for |E| ≥ 4|V|"
         });

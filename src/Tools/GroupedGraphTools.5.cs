@@ -435,6 +435,7 @@ Example: action='get_license_status', paramsJson='{}'")]
             new { name = "mcp_igraph_paths", desc = "Eulerian and Hamiltonian paths (4 actions)", actions = new[] { "is_eulerian", "eulerian_path", "is_hamiltonian", "hamiltonian_path" } },
             new { name = "mcp_igraph_navigate", desc = "Pathfinding and reachability (5 actions)", actions = new[] { "shortest_path", "all_pairs", "reachable_from", "reachable_to", "traverse_filtered" } },
             new { name = "mcp_igraph_attributes", desc = "Vertex and edge attribute management (8 actions)", actions = new[] { "set_vertex_attr", "get_vertex_attr", "set_edge_attr", "get_edge_attr", "set_vertex_attrs_bulk", "set_edge_attrs_bulk", "list_vertex_attrs", "list_edge_attrs" } },
+            new { name = "mcp_igraph_query", desc = "Find and filter vertices, edges and subgraphs (5 actions)", actions = new[] { "find_vertices", "find_edges", "subgraph", "neighbors", "induced_subgraph" } },
             new {name = "mcp_igraph_trees",  desc="Tree algorithms and MST (4 actions)",actions=new[]{"minimum_spanning_tree","mst_weight","to_prufer","from_prufer"}},
             new {name = "mcp_igraph_matching",desc="Bipartite matching (3 actions)",actions=new[]{"maximum_bipartite_matching","is_matching","is_maximal_matching"}},
             new {name = "mcp_igraph_general_matching",desc="General graph matching via CP-SAT (4 actions)",actions=new[]{"maximum_matching","maximum_weighted_matching","has_perfect_matching","matching_number"}},

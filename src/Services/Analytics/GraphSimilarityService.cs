@@ -19,9 +19,9 @@ public class GraphSimilarityService
         var spectrum2 = ComputeLaplacianEigenvalues(g2);
 
         var maxLength = Math.Max(spectrum1.Length, spectrum2.Length);
-        // Zeros are appended after the ascending spectrum. The smaller graph is treated as having
+        // Zeros are put before the ascending spectrum. The smaller graph is treated as having
         // extra zero eigenvalues, which matches isolated vertices. For example, {0,1,3} against
-        // {0,0,2,4} compares {0,1,3,0} with {0,0,2,4}.
+        // {0,0,2,4} compares {0,0,1,3} with {0,0,2,4}.
         var padded1 = PadArray(spectrum1, maxLength);
         var padded2 = PadArray(spectrum2, maxLength);
 
@@ -288,12 +288,12 @@ public class GraphSimilarityService
         // Up to eight vertices per side, every mapping is enumerated, so the result is exact. The
         // mapping count grows factorially with size, which is why larger inputs go to the greedy
         // path.
-        if (g1.VertexCount <= 8 && g2.VertexCount <= 8)
-        {
-            return ComputeExactGED(g1, g2, vertexInsertCost, vertexDeleteCost, edgeInsertCost, edgeDeleteCost);
-        }
-
-        return ComputeApproximateGED(g1, g2, vertexInsertCost, vertexDeleteCost, edgeInsertCost, edgeDeleteCost, beamWidth);
+        var result = g1.VertexCount <= 8 && g2.VertexCount <= 8
+            ? ComputeExactGED(g1, g2, vertexInsertCost, vertexDeleteCost, edgeInsertCost, edgeDeleteCost)
+            : ComputeApproximateGED(g1, g2, vertexInsertCost, vertexDeleteCost, edgeInsertCost, edgeDeleteCost, beamWidth);
+        result.WLHash1 = WeisfeilerLehmanHash(g1);
+        result.WLHash2 = WeisfeilerLehmanHash(g2);
+        return result;
     }
 
     private GraphEditDistanceResult ComputeExactGED(Graph g1, Graph g2,
@@ -659,7 +659,7 @@ public class GraphSimilarityService
     private double[] PadArray(double[] arr, int length)
     {
         var result = new double[length];
-        Array.Copy(arr, result, arr.Length);
+        Array.Copy(arr, 0, result, length - arr.Length, arr.Length);
         return result;
     }
 }
