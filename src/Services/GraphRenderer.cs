@@ -231,7 +231,7 @@ public class GraphRenderer
 
                 // Numbers go through InvariantCulture so that decimals are written with '.'
                 // whatever the host culture is, which SVG requires.
-                sb.Append($"    <path d=\"M {x1.ToString(ci)} {y1.ToString(ci)} Q {cx.ToString(ci)} {cy.ToString(ci)} {x2.ToString(ci)} {y2.ToString(ci)}\" ");
+                sb.Append($"    <path d=\"M {x1.ToString(ci)} {y1.ToString(ci)} Q {cx.ToString(ci)} {cy.ToString(ci)} {x2.ToString(ci)} {y2.ToString(ci)}\" fill=\"none\" ");
             }
             else
             {

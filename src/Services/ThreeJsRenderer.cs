@@ -661,7 +661,7 @@ public class ThreeJsRenderer
         document.getElementById('toggle-labels').onclick = () => {
             labelsVisible = !labelsVisible;
             nodeLabels.forEach(label => {
-                label.element.style.display = labelsVisible ? 'block' : 'none';
+                label.visible = labelsVisible;
             });
         };
 

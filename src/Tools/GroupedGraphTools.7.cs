@@ -153,7 +153,12 @@ public partial class GroupedGraphTools
                 "viridis" => ColorPalette.Viridis,
                 _ => ColorPalette.Category10
             };
+            // The palette colours communities: vertices by their "community" attribute.
+            options.ColorBy = ColorBy.Community;
         }
+
+        // The tree layout puts the root at the largest y, which the canvas draws lowest.
+        options.FlipY = options.Layout.ToLower() is "tree" or "reingold_tilford";
 
         return options;
     }
