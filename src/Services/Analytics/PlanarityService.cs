@@ -165,102 +165,264 @@ public class PlanarityService
     }
     
     /// <summary>
-    /// Simplified DFS-based planarity analysis for CONNECTED graphs.
-    /// Computes DFS lowpoints and accepts graphs that already passed the Euler bounds.
+    /// Left-right planarity test (de Fraysseix–Rosenstiehl, as given by Brandes) for CONNECTED
+    /// graphs. Phase 1 orients the graph by a DFS and computes lowpt, lowpt2 and the nesting depth
+    /// of every edge; phase 2 sorts each vertex's outgoing edges by nesting depth and keeps the
+    /// return edges in conflict pairs of intervals, answering non-planar as soon as two return
+    /// edges must lie on the same side but cannot. Only the verdict is computed, no embedding.
     /// </summary>
     private PlanarityResult LRPlanarityTest(Graph graph)
     {
         var result = new PlanarityResult { IsPlanar = true, Certain = true };
-        var adj = graph.GetAdjacencyList();
         var vertices = graph.Vertices.Select(v => v.Id).ToList();
-        
-        // Phase 1: DFS to build DFS tree and compute preorder numbering
-        var visited = new Dictionary<int, int>();
-        var parent = new Dictionary<int, int>();
-        var low = new Dictionary<int, int>();
-        var low2 = new Dictionary<int, int>();
-        int counter = 0;
-        
-        // Stack-based DFS (iterative to avoid deep recursion)
-        var stack = new Stack<(int v, int parentV, IEnumerator<int> neighbors)>();
-        
-        // The graph is non-empty here because only graphs with more than 10 vertices reach this
-        // method. The DFS only covers the component of the first vertex, which is the whole graph
-        // because callers pass connected graphs.
+        // Self-loops and parallel edges do not change planarity, so the test runs on the simple
+        // graph underneath.
+        var adj = vertices.ToDictionary(v => v, _ => new List<int>());
+        foreach (var e in graph.Edges.Where(e => e.Source != e.Target)
+                     .Select(e => (Math.Min(e.Source, e.Target), Math.Max(e.Source, e.Target))).Distinct())
+        {
+            adj[e.Item1].Add(e.Item2);
+            adj[e.Item2].Add(e.Item1);
+        }
+
+        // Phase 1: DFS orientation. Every edge is oriented away from the vertex that reaches it
+        // first; edge k runs from src[k] to dst[k]. Heights are DFS depths.
+        var height = new Dictionary<int, int>();
+        var parentEdge = new Dictionary<int, int>();
+        var outEdges = vertices.ToDictionary(v => v, _ => new List<int>());
+        var src = new List<int>();
+        var dst = new List<int>();
+        var lowpt = new List<int>();
+        var lowpt2 = new List<int>();
+        var nesting = new List<int>();
+
+        int Orient(int v, int w)
+        {
+            src.Add(v);
+            dst.Add(w);
+            lowpt.Add(height[v]);
+            lowpt2.Add(height[v]);
+            nesting.Add(0);
+            outEdges[v].Add(src.Count - 1);
+            return src.Count - 1;
+        }
+
+        // Once edge k's lowpoints are final, its nesting depth is set and its lowpoints are passed
+        // to the parent edge of its source.
+        void Finish(int k)
+        {
+            var v = src[k];
+            nesting[k] = 2 * lowpt[k] + (lowpt2[k] < height[v] ? 1 : 0);
+            if (!parentEdge.TryGetValue(v, out var e))
+                return;
+            if (lowpt[k] < lowpt[e])
+            {
+                lowpt2[e] = Math.Min(lowpt[e], lowpt2[k]);
+                lowpt[e] = lowpt[k];
+            }
+            else if (lowpt[k] > lowpt[e])
+            {
+                lowpt2[e] = Math.Min(lowpt2[e], lowpt[k]);
+            }
+            else
+            {
+                lowpt2[e] = Math.Min(lowpt2[e], lowpt2[k]);
+            }
+        }
+
+        // Stack-based DFS (iterative to avoid deep recursion). The graph is connected, so one
+        // DFS from the first vertex orients every edge.
         var root = vertices[0];
+        height[root] = 0;
+        var stack = new Stack<(int v, int ufer, IEnumerator<int> neighbors)>();
         stack.Push((root, -1, adj[root].GetEnumerator()));
-        visited[root] = counter++;
-        parent[root] = -1;
-        low[root] = visited[root];
-        low2[root] = visited[root];
-        
+
         while (stack.Count > 0)
         {
             // The second element of the tuple is the DFS parent of v, or −1 for the root.
             var (v, ufer, neighbors) = stack.Pop();
             bool continueVertex = false;
-            
+
             while (neighbors.MoveNext())
             {
                 var w = neighbors.Current;
-                
-                if (!visited.ContainsKey(w))
+
+                if (!height.ContainsKey(w))
                 {
-                    // Tree edge
-                    visited[w] = counter++;
-                    parent[w] = v;
-                    low[w] = visited[w];
-                    low2[w] = visited[w];
-                    
-                    // Save current progress
+                    // Tree edge: descend, and finish the edge when w's subtree is complete.
+                    height[w] = height[v] + 1;
+                    parentEdge[w] = Orient(v, w);
                     stack.Push((v, ufer, neighbors));
-                    // Push unvisited neighbor
                     stack.Push((w, v, adj[w].GetEnumerator()));
                     continueVertex = true;
                     break;
                 }
-                else if (w != ufer)
+                else if (w != ufer && height[w] < height[v])
                 {
-                    // Back edge (or forward edge in undirected graph)
-                    if (visited[w] < low[v])
-                    {
-                        low2[v] = low[v];
-                        low[v] = visited[w];
-                    }
-                    else if (visited[w] > low[v] && visited[w] < low2[v])
-                    {
-                        low2[v] = visited[w];
-                    }
+                    // Back edge to an ancestor; seen from the ancestor it is already oriented.
+                    var k = Orient(v, w);
+                    lowpt[k] = height[w];
+                    Finish(k);
                 }
             }
-            
-            // Propagation to the parent happens only once v has no neighbours left, meaning its
-            // subtree is complete.
+
             if (!continueVertex && ufer != -1)
+                Finish(parentEdge[v]);
+        }
+
+        // Phase 2: testing. Conflict pairs hold a left and a right interval of return edges, each
+        // interval given by its lowest and highest edge and chained through refs.
+        foreach (var v in vertices)
+            outEdges[v] = outEdges[v].OrderBy(k => nesting[k]).ToList();
+
+        var pairs = new List<ConflictPair>();
+        var stackBottom = new Dictionary<int, ConflictPair?>();
+        var lowptEdge = new Dictionary<int, int>();
+        var edgeRef = new Dictionary<int, int>();
+
+        ConflictPair? Top() => pairs.Count > 0 ? pairs[^1] : null;
+        ConflictPair Pop()
+        {
+            var top = pairs[^1];
+            pairs.RemoveAt(pairs.Count - 1);
+            return top;
+        }
+        int RefOf(int k) => edgeRef.TryGetValue(k, out var r) ? r : -1;
+        bool Conflicting(Interval i, int b) => !i.IsEmpty && lowpt[i.High] > lowpt[b];
+        int Lowest(ConflictPair p) =>
+            p.L.IsEmpty ? lowpt[p.R.Low] : p.R.IsEmpty ? lowpt[p.L.Low] : Math.Min(lowpt[p.L.Low], lowpt[p.R.Low]);
+
+        bool AddConstraints(int ei, int e)
+        {
+            var p = new ConflictPair();
+            // Merge the return edges of ei into p.R.
+            do
             {
-                // Propagate lowpoints to the parent (simplified)
-                if (low[v] < low[ufer])
+                var q = Pop();
+                if (!q.L.IsEmpty)
+                    q.Swap();
+                if (!q.L.IsEmpty)
+                    return false;
+                if (lowpt[q.R.Low] > lowpt[e])
                 {
-                    low2[ufer] = Math.Min(low[ufer], low2[v]);
-                    low[ufer] = low[v];
-                }
-                else if (low[v] > low[ufer])
-                {
-                    low2[ufer] = Math.Min(low2[ufer], low[v]);
+                    if (p.R.IsEmpty)
+                        p.R.High = q.R.High;
+                    else
+                        edgeRef[p.R.Low] = q.R.High;
+                    p.R.Low = q.R.Low;
                 }
                 else
                 {
-                    low2[ufer] = Math.Min(low2[ufer], low2[v]);
+                    edgeRef[q.R.Low] = lowptEdge[e];
+                }
+            } while (Top() != stackBottom[ei]);
+
+            // Merge the return edges of earlier edges that conflict with ei into p.L.
+            while (Top() is { } top && (Conflicting(top.L, ei) || Conflicting(top.R, ei)))
+            {
+                var q = Pop();
+                if (Conflicting(q.R, ei))
+                    q.Swap();
+                if (Conflicting(q.R, ei))
+                    return false;
+                if (p.R.Low != -1)
+                    edgeRef[p.R.Low] = q.R.High;
+                if (q.R.Low != -1)
+                    p.R.Low = q.R.Low;
+                if (p.L.IsEmpty)
+                    p.L.High = q.L.High;
+                else
+                    edgeRef[p.L.Low] = q.L.High;
+                p.L.Low = q.L.Low;
+            }
+
+            if (!p.L.IsEmpty || !p.R.IsEmpty)
+                pairs.Add(p);
+            return true;
+        }
+
+        // Drops the return edges that end at u, the source of the edge just finished.
+        void TrimBackEdges(int u)
+        {
+            while (pairs.Count > 0 && Lowest(pairs[^1]) == height[u])
+                Pop();
+            if (pairs.Count == 0)
+                return;
+            var p = Pop();
+            while (p.L.High != -1 && dst[p.L.High] == u)
+                p.L.High = RefOf(p.L.High);
+            if (p.L.High == -1 && p.L.Low != -1)
+            {
+                edgeRef[p.L.Low] = p.R.Low;
+                p.L.Low = -1;
+            }
+            while (p.R.High != -1 && dst[p.R.High] == u)
+                p.R.High = RefOf(p.R.High);
+            if (p.R.High == -1 && p.R.Low != -1)
+            {
+                edgeRef[p.R.Low] = p.L.Low;
+                p.R.Low = -1;
+            }
+            pairs.Add(p);
+        }
+
+        bool Test(int v)
+        {
+            var hasParent = parentEdge.TryGetValue(v, out var e);
+            foreach (var ei in outEdges[v])
+            {
+                stackBottom[ei] = Top();
+                if (parentEdge.TryGetValue(dst[ei], out var pe) && pe == ei)
+                {
+                    if (!Test(dst[ei]))
+                        return false;
+                }
+                else
+                {
+                    lowptEdge[ei] = ei;
+                    pairs.Add(new ConflictPair { R = new Interval { Low = ei, High = ei } });
+                }
+
+                if (lowpt[ei] < height[v])
+                {
+                    if (ei == outEdges[v][0])
+                        lowptEdge[e] = lowptEdge[ei];
+                    else if (!AddConstraints(ei, e))
+                        return false;
                 }
             }
+
+            if (hasParent)
+                TrimBackEdges(src[e]);
+            return true;
         }
-        
-        // Phase 2: A full implementation would build a constraint graph
-        // and check it for conflicts; here the Euler bound checks performed
-        // before this method are accepted as sufficient for practical purposes.
-        
-        result.Reason = "Passes DFS-based planarity analysis";
+
+        if (!Test(root))
+        {
+            result.IsPlanar = false;
+            result.Reason = "Fails the left-right planarity test: two return edges conflict on both sides";
+            return result;
+        }
+
+        result.Reason = "Passes the left-right planarity test";
         return result;
+    }
+
+    /// <summary>Interval of return edges by edge index; -1 marks an empty end.</summary>
+    private sealed class Interval
+    {
+        public int Low { get; set; } = -1;
+        public int High { get; set; } = -1;
+        public bool IsEmpty => Low == -1 && High == -1;
+    }
+
+    /// <summary>Left and right interval of return edges that must lie on opposite sides.</summary>
+    private sealed class ConflictPair
+    {
+        public Interval L { get; set; } = new();
+        public Interval R { get; set; } = new();
+
+        public void Swap() => (L, R) = (R, L);
     }
     
     /// <summary>
