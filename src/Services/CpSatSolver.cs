@@ -194,9 +194,10 @@ public class CpSatSolver
 
         var ids = graph.Vertices.Select(v => v.Id).ToList();
         var collector = new SetCollector(chosen, ids, limit);
+        // One worker without LP relaxation enumerates many times faster than the default search.
         var solver = new CpSolver
         {
-            StringParameters = $"max_time_in_seconds:{timeoutSeconds},enumerate_all_solutions:true"
+            StringParameters = $"max_time_in_seconds:{timeoutSeconds},enumerate_all_solutions:true,num_workers:1,linearization_level:0"
         };
         var status = solver.Solve(model, collector);
         var sets = collector.Sets;
