@@ -1,0 +1,94 @@
+using System.Text.Json;
+using IgraphMcp.Tools;
+
+namespace IgraphMcp.Tests;
+
+/// <summary>Jobs 18-20: generators, planarity and pattern matching.</summary>
+public class GeneratorPlanarityTests
+{
+    private readonly TestHost _host = new();
+
+    private JsonElement Generate(string action, object parameters) =>
+        TestHost.Call(_host.Tool<GeneratorTools>().Generators, action, parameters);
+
+    private JsonElement Planarity(string action, int graphId) =>
+        TestHost.Call(_host.Tool<PlanarityTools>().Planarity, action, new { graphId });
+
+    private bool IsPlanar(int graphId) => Planarity("is_planar", graphId).GetProperty("isPlanar").GetBoolean();
+
+    [Fact]
+    public void Generators_give_the_named_graphs()
+    {
+        var cube = Generate("hypercube", new { dimension = 3 });
+        Assert.Equal((8, 12, 3), (cube.GetProperty("vertices").GetInt32(), cube.GetProperty("edges").GetInt32(), cube.GetProperty("regularDegree").GetInt32()));
+        Assert.Equal(12, Generate("circulant", new { vertices = 6, offsets = new[] { 1, 2 } }).GetProperty("edges").GetInt32());
+        Assert.Equal(21, Generate("heawood", "{}").GetProperty("edges").GetInt32());
+        Assert.False(Generate("mobius_kantor", "{}").GetProperty("cageProperties").GetProperty("isCage").GetBoolean());
+        Assert.False(Generate("pappus", "{}").GetProperty("cageProperties").GetProperty("isCage").GetBoolean());
+
+        var tutte = Generate("tutte", "{}");
+        Assert.Equal((46, 69), (tutte.GetProperty("vertices").GetInt32(), tutte.GetProperty("edges").GetInt32()));
+        var id = tutte.GetProperty("graphId").GetInt32();
+        var degrees = TestHost.Call(_host.Grouped.Measure, "raw_degrees", new { graphId = id });
+        Assert.Equal((3, 3), (degrees.GetProperty("minDegree").GetInt32(), degrees.GetProperty("maxDegree").GetInt32()));
+        var structure = _host.Tool<GraphStructureTools>();
+        Assert.Equal(4, TestHost.Call(structure.Structure, "girth", new { graphId = id }).GetProperty("girth").GetInt32());
+        Assert.True(IsPlanar(id));
+    }
+
+    [Fact]
+    public void Planarity_of_graphs_beyond_ten_vertices_uses_the_left_right_test()
+    {
+        Assert.False(IsPlanar(Generate("heawood", "{}").GetProperty("graphId").GetInt32()));
+        Assert.False(IsPlanar(Generate("tutte_coxeter", "{}").GetProperty("graphId").GetInt32()));
+
+        var petersen = _host.Graph(new { graphType = "petersen" });
+        TestHost.Call(_host.Grouped.Build, "add_vertices", new { graphId = petersen, count = 1 });
+        TestHost.Call(_host.Grouped.Build, "add_edges", new { graphId = petersen, edgesJson = "[{\"source\":0,\"target\":10}]" });
+        Assert.False(IsPlanar(petersen));
+
+        // K3,3 with every edge subdivided, and the 4x4 grid.
+        var subdivided = new List<(int, int)>();
+        int next = 6;
+        for (int a = 0; a < 3; a++)
+            for (int b = 3; b < 6; b++, next++)
+                subdivided.AddRange(new[] { (a, next), (next, b) });
+        Assert.False(IsPlanar(_host.Edges(next, subdivided.ToArray())));
+        var grid = Enumerable.Range(0, 16).SelectMany(v => new[] { (v, v + 1), (v, v + 4) })
+            .Where(e => e.Item2 < 16 && (e.Item2 != e.Item1 + 1 || e.Item2 % 4 != 0)).ToArray();
+        Assert.True(IsPlanar(_host.Edges(16, grid)));
+    }
+
+    [Fact]
+    public void Planarity_answers_for_small_graphs_and_bounds()
+    {
+        var k33 = _host.Graph(new { graphType = "bipartite" });
+        Assert.False(IsPlanar(k33));
+        Assert.Equal("K₃,₃", Planarity("find_kuratowski", k33).GetProperty("obstructionType").GetString());
+        Assert.False(Planarity("is_outerplanar", k33).GetProperty("isOuterplanar").GetBoolean());
+        Assert.Equal(1, Planarity("estimate_genus", k33).GetProperty("lowerBound").GetInt32());
+
+        // A zero crossing-number bound says nothing of planarity.
+        var bound = Planarity("crossing_number_bound", k33);
+        Assert.Equal(0, bound.GetProperty("lowerBound").GetInt32());
+        Assert.Equal(JsonValueKind.Null, bound.GetProperty("isPlanar").ValueKind);
+
+        var large = Planarity("find_kuratowski", Generate("tutte_coxeter", "{}").GetProperty("graphId").GetInt32());
+        Assert.False(large.GetProperty("foundKuratowski").GetBoolean());
+        Assert.Contains("too large", large.GetProperty("reason").GetString());
+    }
+
+    [Fact]
+    public void Patterns_find_triangles_in_k5_and_none_in_k33()
+    {
+        var patterns = _host.Tool<PatternMatchingTools>();
+        var triangle = _host.Edges(3, new[] { (0, 1), (1, 2), (0, 2) });
+        var k5 = _host.Graph(new { graphType = "k5" });
+        Assert.Equal(60, TestHost.Call(patterns.Patterns, "count_patterns", new { graphId = k5, patternGraphId = triangle }).GetProperty("occurrences").GetInt32());
+        Assert.True(TestHost.Call(patterns.Patterns, "find_pattern", new { graphId = k5, patternGraphId = triangle }).GetProperty("success").GetBoolean());
+        var k33 = _host.Graph(new { graphType = "bipartite" });
+        Assert.False(TestHost.Call(patterns.Patterns, "contains_pattern", new { graphId = k33, patternGraphId = triangle }).GetProperty("found").GetBoolean());
+        var path3 = _host.Edges(3, new[] { (0, 1), (1, 2) });
+        Assert.Equal(0, TestHost.Call(patterns.Patterns, "find_induced_pattern", new { graphId = k5, patternGraphId = path3 }).GetProperty("matchCount").GetInt32());
+    }
+}
