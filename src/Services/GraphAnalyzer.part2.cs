@@ -1649,15 +1649,15 @@ public class GraphAnalyzer
             int vertex = order[i];
             // MCS gives the reverse of a perfect elimination ordering, in which each vertex's later
             // neighbours form a clique; so here each vertex's earlier neighbours must form one.
-            var laterNeighbors = adjSet[vertex].Where(n => order.IndexOf(n) < i).ToList();
+            var earlierNeighbors = adjSet[vertex].Where(n => order.IndexOf(n) < i).ToList();
 
-            if (laterNeighbors.Count >= 2)
+            if (earlierNeighbors.Count >= 2)
             {
-                for (int a = 0; a < laterNeighbors.Count; a++)
+                for (int a = 0; a < earlierNeighbors.Count; a++)
                 {
-                    for (int b = a + 1; b < laterNeighbors.Count; b++)
+                    for (int b = a + 1; b < earlierNeighbors.Count; b++)
                     {
-                        if (!adjSet[laterNeighbors[a]].Contains(laterNeighbors[b]))
+                        if (!adjSet[earlierNeighbors[a]].Contains(earlierNeighbors[b]))
                             return false;
                     }
                 }

@@ -60,6 +60,28 @@ public class GeneratorPlanarityTests
     }
 
     [Fact]
+    public void Planarity_of_random_graphs_of_11_and_12_vertices_agrees_with_the_minor_search()
+    {
+        var random = new Random(3);
+        var verdicts = new HashSet<bool>();
+        for (int round = 0; round < 6; round++)
+        {
+            int n = 11 + round % 2;
+            var edges = Enumerable.Range(1, n - 1).Select(v => (random.Next(v), v)).ToHashSet();
+            while (edges.Count < n + 4 + 3 * round)
+            {
+                int a = random.Next(n), b = random.Next(n);
+                if (a != b)
+                    edges.Add((Math.Min(a, b), Math.Max(a, b)));
+            }
+            var id = _host.Edges(n, edges.ToArray());
+            verdicts.Add(IsPlanar(id));
+            Assert.Equal(IsPlanar(id), !Planarity("find_kuratowski", id).GetProperty("foundKuratowski").GetBoolean());
+        }
+        Assert.Equal(2, verdicts.Count);
+    }
+
+    [Fact]
     public void Planarity_answers_for_small_graphs_and_bounds()
     {
         var k33 = _host.Graph(new { graphType = "bipartite" });
