@@ -96,6 +96,10 @@ public class PatternMatchingService
         // Build directed edge sets for fast lookup when graph is directed
         HashSet<(int, int)>? graphOutEdges = isDirected ? BuildOutEdgeSet(graph) : null;
         HashSet<(int, int)>? patternOutEdges = isDirected ? BuildOutEdgeSet(pattern) : null;
+        // A directed pattern edge u->pv must be checked from pv too, so in-neighbours are walked.
+        var patternNeighbors = isDirected
+            ? patternAdj.ToDictionary(kv => kv.Key, kv => kv.Value.Union(patternOutEdges!.Where(e => e.Item2 == kv.Key).Select(e => e.Item1)).ToList())
+            : patternAdj;
 
         // Build edge lookup dictionaries for O(1) edge property matching
         var graphEdgeLookup = edgeMatcher != null ? BuildEdgeLookup(graph) : null;
@@ -150,7 +154,7 @@ public class PatternMatchingService
 
                 // Check if this assignment is consistent
                 var consistent = true;
-                foreach (var neighbor in patternAdj[pv])
+                foreach (var neighbor in patternNeighbors[pv])
                 {
                     if (assignment.TryGetValue(neighbor, out var assignedNeighbor))
                     {
