@@ -512,6 +512,25 @@ public class PlanarityService
                 return result;
             }
         }
+        else
+        {
+            // Above 15 vertices the minor search is too slow. A graph is outerplanar exactly when
+            // the graph with one more vertex joined to every vertex is planar.
+            var apexId = graph.Vertices.Max(v => v.Id) + 1;
+            var apex = new Graph
+            {
+                Name = "Apex_" + graph.Name,
+                Vertices = graph.Vertices.Append(new Vertex { Id = apexId }).ToList(),
+                Edges = graph.Edges.Concat(graph.Vertices.Select(v => new Edge { Source = apexId, Target = v.Id })).ToList()
+            };
+            var apexResult = IsPlanar(apex);
+            result.IsPlanar = apexResult.IsPlanar;
+            result.Certain = apexResult.Certain;
+            result.Reason = apexResult.IsPlanar
+                ? "The graph with one more vertex joined to every vertex is planar - graph is outerplanar"
+                : "The graph with one more vertex joined to every vertex is not planar - not outerplanar";
+            return result;
+        }
         
         result.Reason = "No K₄ or K₂,₃ minor found - graph is outerplanar";
         return result;
