@@ -251,7 +251,7 @@ Example: action='set_vertex_attrs_bulk', paramsJson='{""graphId"":1,""attributes
 
             foreach (var attr in item.Attrs)
             {
-                vertex.Attributes[attr.Key] = attr.Value;
+                vertex.Attributes[attr.Key] = ToAttributeValue(attr.Value);
             }
             updated++;
         }
@@ -292,7 +292,7 @@ Example: action='set_vertex_attrs_bulk', paramsJson='{""graphId"":1,""attributes
 
             foreach (var attr in item.Attrs)
             {
-                edge.Attributes[attr.Key] = attr.Value;
+                edge.Attributes[attr.Key] = ToAttributeValue(attr.Value);
             }
             updated++;
         }
@@ -641,7 +641,7 @@ Example: action='export_edgelist', paramsJson='{""graphId"":1,""filePath"":""C:/
         {
             var vertex = new Vertex { Id = v.Id, Label = v.Label };
             if (v.Attributes != null)
-                foreach (var kvp in v.Attributes) vertex.Attributes[kvp.Key] = kvp.Value;
+                foreach (var kvp in v.Attributes) vertex.Attributes[kvp.Key] = ToAttributeValue(kvp.Value);
             graph.Vertices.Add(vertex);
         }
 
@@ -649,7 +649,7 @@ Example: action='export_edgelist', paramsJson='{""graphId"":1,""filePath"":""C:/
         {
             var edge = new Edge { Id = e.Id, Source = e.Source, Target = e.Target, Weight = e.Weight };
             if (e.Attributes != null)
-                foreach (var kvp in e.Attributes) edge.Attributes[kvp.Key] = kvp.Value;
+                foreach (var kvp in e.Attributes) edge.Attributes[kvp.Key] = ToAttributeValue(kvp.Value);
             graph.Edges.Add(edge);
         }
 
@@ -1139,6 +1139,10 @@ Example: action='neighbors', paramsJson='{""graphId"":1,""vertexId"":0,""directi
             _ => element.GetRawText()
         };
     }
+
+    /// <summary>Values deserialized as object arrive as JsonElement; they are stored as plain values.</summary>
+    internal static object? ToAttributeValue(object? value) =>
+        value is JsonElement element ? JsonElementToObject(element) : value;
 
     #endregion
 }

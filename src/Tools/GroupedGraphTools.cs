@@ -242,7 +242,7 @@ Example: action='add_edges', paramsJson='{""graphId"":1,""edgesJson"":""[{\\""so
                 {
                     foreach (var attr in edge.Attributes)
                     {
-                        newEdge.Attributes[attr.Key] = attr.Value;
+                        newEdge.Attributes[attr.Key] = GraphDataTools.ToAttributeValue(attr.Value);
                     }
                 }
 
