@@ -14,6 +14,10 @@ public class GeneratorPlanarityTests
     private JsonElement Planarity(string action, int graphId) =>
         TestHost.Call(_host.Tool<PlanarityTools>().Planarity, action, new { graphId });
 
+    /// <summary>The 4x4 grid: each vertex joined to its right and lower neighbours.</summary>
+    private static readonly (int, int)[] Grid4x4 = Enumerable.Range(0, 16).SelectMany(v => new[] { (v, v + 1), (v, v + 4) })
+        .Where(e => e.Item2 < 16 && (e.Item2 != e.Item1 + 1 || e.Item2 % 4 != 0)).ToArray();
+
     private bool IsPlanar(int graphId) => Planarity("is_planar", graphId).GetProperty("isPlanar").GetBoolean();
 
     [Fact]
@@ -54,9 +58,7 @@ public class GeneratorPlanarityTests
             for (int b = 3; b < 6; b++, next++)
                 subdivided.AddRange(new[] { (a, next), (next, b) });
         Assert.False(IsPlanar(_host.Edges(next, subdivided.ToArray())));
-        var grid = Enumerable.Range(0, 16).SelectMany(v => new[] { (v, v + 1), (v, v + 4) })
-            .Where(e => e.Item2 < 16 && (e.Item2 != e.Item1 + 1 || e.Item2 % 4 != 0)).ToArray();
-        Assert.True(IsPlanar(_host.Edges(16, grid)));
+        Assert.True(IsPlanar(_host.Edges(16, Grid4x4)));
     }
 
     [Fact]
@@ -101,6 +103,19 @@ public class GeneratorPlanarityTests
     }
 
     [Fact]
+    public void Outerplanarity_above_15_vertices_tests_the_graph_with_an_apex()
+    {
+        bool Outerplanar(int id) => Planarity("is_outerplanar", id).GetProperty("isOuterplanar").GetBoolean();
+        Assert.False(Outerplanar(_host.Edges(16, Grid4x4)));
+        Assert.False(Outerplanar(Generate("tutte_coxeter", "{}").GetProperty("graphId").GetInt32()));
+        Assert.False(Outerplanar(Generate("tutte", "{}").GetProperty("graphId").GetInt32()));
+        Assert.False(Outerplanar(_host.Edges(16, new[] { (0, 1), (0, 2), (0, 3), (1, 2), (1, 3), (2, 3) })));
+        Assert.True(Outerplanar(_host.Edges(20, Enumerable.Range(0, 20).Select(v => (v, (v + 1) % 20)).ToArray())));
+        var fan = Enumerable.Range(1, 19).Select(v => (0, v)).Concat(Enumerable.Range(1, 18).Select(v => (v, v + 1)));
+        Assert.True(Outerplanar(_host.Edges(20, fan.ToArray())));
+    }
+
+    [Fact]
     public void Patterns_find_triangles_in_k5_and_none_in_k33()
     {
         var patterns = _host.Tool<PatternMatchingTools>();
@@ -112,5 +127,26 @@ public class GeneratorPlanarityTests
         Assert.False(TestHost.Call(patterns.Patterns, "contains_pattern", new { graphId = k33, patternGraphId = triangle }).GetProperty("found").GetBoolean());
         var path3 = _host.Edges(3, new[] { (0, 1), (1, 2) });
         Assert.Equal(0, TestHost.Call(patterns.Patterns, "find_induced_pattern", new { graphId = k5, patternGraphId = path3 }).GetProperty("matchCount").GetInt32());
+    }
+
+    [Fact]
+    public void Patterns_in_directed_graphs_keep_each_edge_direction()
+    {
+        var patterns = _host.Tool<PatternMatchingTools>();
+        int Count(int graphId, int patternGraphId) =>
+            TestHost.Call(patterns.Patterns, "count_patterns", new { graphId, patternGraphId }).GetProperty("occurrences").GetInt32();
+        var cycle = _host.Edges(3, new[] { (0, 1), (1, 2), (2, 0) }, directed: true);
+        var arc = _host.Edges(2, new[] { (0, 1) }, directed: true);
+        var path = _host.Edges(3, new[] { (0, 1), (1, 2) }, directed: true);
+        Assert.Equal(3, Count(cycle, arc));
+        Assert.Equal(3, Count(_host.Edges(3, new[] { (0, 1), (1, 0), (1, 2) }, directed: true), arc));
+        Assert.Equal(3, Count(cycle, path));
+        // In the cycle an edge runs from u to v exactly when v = u + 1 (mod 3).
+        var matches = TestHost.Call(patterns.Patterns, "find_pattern", new { graphId = cycle, patternGraphId = path }).GetProperty("matches");
+        Assert.All(matches.EnumerateArray(), m =>
+        {
+            Assert.Equal(1, (m.GetProperty("1").GetInt32() - m.GetProperty("0").GetInt32() + 3) % 3);
+            Assert.Equal(1, (m.GetProperty("2").GetInt32() - m.GetProperty("1").GetInt32() + 3) % 3);
+        });
     }
 }

@@ -93,6 +93,24 @@ public class GraphToolsTests
     }
 
     [Fact]
+    public void Discover_louvain_leaves_no_two_communities_whose_merge_raises_modularity()
+    {
+        var karate = _host.Graph(new { graphType = "karate" });
+        var adjacency = TestHost.Call(Tools.Inspect, "get_adjacency_list", new { graphId = karate }).GetProperty("adjacency").EnumerateObject()
+            .ToDictionary(v => int.Parse(v.Name), v => v.Value.EnumerateArray().Select(e => e.GetProperty("target").GetInt32()).ToList());
+        int m = adjacency.Values.Sum(n => n.Count) / 2;
+        // Merging communities a and b raises modularity exactly when 2m * links(a, b) > degree(a) * degree(b).
+        for (int run = 0; run < 30; run++)
+        {
+            var communities = TestHost.Call(Tools.Discover, "louvain", new { graphId = karate }).GetProperty("communities").EnumerateArray()
+                .Select(c => c.EnumerateArray().Select(v => v.GetInt32()).ToHashSet()).ToList();
+            foreach (var a in communities)
+                foreach (var b in communities.Where(b => b != a))
+                    Assert.True(2 * m * a.Sum(u => adjacency[u].Count(b.Contains)) <= a.Sum(u => adjacency[u].Count) * b.Sum(u => adjacency[u].Count));
+        }
+    }
+
+    [Fact]
     public void Navigate_paths_and_unreachable_pairs()
     {
         var path = TestHost.Call(Tools.Navigate, "shortest_path", new { graphId = _host.Graph(new { graphType = "path" }), source = 0, target = 4 });

@@ -52,6 +52,25 @@ public class VisualTests
     }
 
     [Fact]
+    public void Render_colours_communities_set_in_bulk_and_after_import()
+    {
+        var id = _host.Graph(new { graphType = "petersen" });
+        var data = _host.Tool<GraphDataTools>();
+        var attrs = JsonSerializer.Serialize(Enumerable.Range(0, 10).Select(v => new { vertexId = v, attrs = new { community = v / 5 } }));
+        TestHost.Call(data.Attributes, "set_vertex_attrs_bulk", new { graphId = id, attributesJson = attrs });
+        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "g.json");
+        TestHost.Call(data.Persist, "export", new { graphId = id, filePath = file });
+        var imported = TestHost.Call(data.Persist, "import", new { filePath = file }).GetProperty("graphId").GetInt32();
+        foreach (var graphId in new[] { id, imported })
+        {
+            var fills = All(Svg(new { graphId, colorPalette = "Viridis" }), "circle").Select(c => (string)c.Attribute("fill")!).ToList();
+            Assert.Equal(2, fills.Distinct().Count());
+            Assert.Equal(fills[0], fills[4]);
+            Assert.NotEqual(fills[4], fills[5]);
+        }
+    }
+
+    [Fact]
     public void Render_tree_layout_puts_the_root_above_the_leaves()
     {
         var tree = _host.Edges(7, new[] { (0, 1), (0, 2), (1, 3), (1, 4), (2, 5), (2, 6) });
