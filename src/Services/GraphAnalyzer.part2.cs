@@ -771,6 +771,8 @@ public class GraphAnalyzer
                     var neighborComms = new Dictionary<int, double>();
                     foreach (var (u, w) in adj[v])
                     {
+                        // v's own self-loop is no link to a community.
+                        if (u == v) continue;
                         int uComm = vertexToCommunity[u];
                         if (!neighborComms.ContainsKey(uComm))
                             neighborComms[uComm] = 0;
