@@ -372,6 +372,20 @@ public class PatternMatchingService
                     }
                 }
 
+                // In a directed graph, the edge from each assigned u to pv, or its absence, must
+                // match too.
+                if (consistent && graph.IsDirected)
+                {
+                    foreach (var (u, assignedU) in assignment)
+                    {
+                        if (patternAdj[u].Contains(pv) != graphAdjSet[assignedU].Contains(gv))
+                        {
+                            consistent = false;
+                            break;
+                        }
+                    }
+                }
+
                 if (consistent)
                 {
                     assignment[pv] = gv;
