@@ -141,6 +141,12 @@ public class GeneratorPlanarityTests
         Assert.Equal(3, Count(cycle, arc));
         Assert.Equal(3, Count(_host.Edges(3, new[] { (0, 1), (1, 0), (1, 2) }, directed: true), arc));
         Assert.Equal(3, Count(cycle, path));
+        int Induced(int graphId, int patternGraphId) =>
+            TestHost.Call(patterns.Patterns, "find_induced_pattern", new { graphId, patternGraphId }).GetProperty("matchCount").GetInt32();
+        Assert.Equal(1, Induced(_host.Edges(3, new[] { (0, 1) }, directed: true), arc));
+        Assert.Equal(1, Induced(_host.Edges(4, new[] { (0, 1), (1, 2) }, directed: true), path));
+        Assert.Equal(0, Induced(cycle, path));
+        Assert.Equal(10, Induced(_host.Edges(5, Enumerable.Range(0, 5).Select(v => (v, (v + 1) % 5)).ToArray()), _host.Edges(3, new[] { (0, 1), (1, 2) })));
         // In the cycle an edge runs from u to v exactly when v = u + 1 (mod 3).
         var matches = TestHost.Call(patterns.Patterns, "find_pattern", new { graphId = cycle, patternGraphId = path }).GetProperty("matches");
         Assert.All(matches.EnumerateArray(), m =>
