@@ -729,6 +729,8 @@ public class GraphAnalyzer
         var degrees = new double[n];
         for (int i = 0; i < n; i++)
             degrees[i] = adj[i].Sum(e => e.Item2);
+        // Each node stands for this many vertices; CPM weighs communities by it.
+        var sizes = Enumerable.Repeat(1.0, n).ToArray();
 
         var community = Enumerable.Range(0, n).ToArray();
         var vertexToCommunity = Enumerable.Range(0, n).ToArray();
@@ -797,10 +799,10 @@ public class GraphAnalyzer
                         double gain;
                         if (objectiveFunction.ToLower() == "cpm")
                         {
-                            // CPM uses community size, not degree. The count scans every node, so
+                            // CPM uses community size, not degree. The sum scans every node, so
                             // each candidate costs O(n).
-                            int commSize = vertexToCommunity.Count(c => c == comm);
-                            gain = kiIn - resolution * commSize;
+                            double commSize = Enumerable.Range(0, n).Where(u => u != v && vertexToCommunity[u] == comm).Sum(u => sizes[u]);
+                            gain = kiIn - resolution * sizes[v] * commSize;
                         }
                         else
                         {
@@ -904,8 +906,8 @@ public class GraphAnalyzer
 
                             if (objectiveFunction.ToLower() == "cpm")
                             {
-                                int commSize = members.Count(x => subcluster[x] == sub);
-                                gain = kiIn - resolution * commSize;
+                                double commSize = members.Where(x => x != v && subcluster[x] == sub).Sum(x => sizes[x]);
+                                gain = kiIn - resolution * sizes[v] * commSize;
                             }
                             else
                             {
@@ -923,8 +925,8 @@ public class GraphAnalyzer
 
                             if (objectiveFunction.ToLower() == "cpm")
                             {
-                                int commSize = members.Count(x => subcluster[x] == currentSub);
-                                gain = kiIn - resolution * commSize;
+                                double commSize = members.Where(x => x != v && subcluster[x] == currentSub).Sum(x => sizes[x]);
+                                gain = kiIn - resolution * sizes[v] * commSize;
                             }
                             else
                             {
@@ -1011,11 +1013,13 @@ public class GraphAnalyzer
                 newAdj[i] = new Dictionary<int, double>();
 
             var newDegrees = new double[newN];
+            var newSizes = new double[newN];
 
             for (int v = 0; v < n; v++)
             {
                 int sourceNewComm = mapping[refinedCommunity[v]];
                 newDegrees[sourceNewComm] += degrees[v];
+                newSizes[sourceNewComm] += sizes[v];
 
                 foreach (var (u, w) in adj[v])
                 {
@@ -1054,6 +1058,7 @@ public class GraphAnalyzer
             adj = newAdjList;
             n = newN;
             degrees = newDegrees;
+            sizes = newSizes;
             vertexToCommunity = newVertexToCommunity;
         }
 
