@@ -110,17 +110,27 @@ public class GraphToolsTests
         }
     }
 
+    private static readonly (int, int)[] RingOfK5s = Enumerable.Range(0, 30).SelectMany(k => Enumerable.Range(0, 5).SelectMany(i => Enumerable.Range(i + 1, 4 - i).Select(j => (5 * k + i, 5 * k + j)))
+        .Append((5 * k + 4, (5 * k + 5) % 150))).ToArray();
+
     [Fact]
     public void Discover_leiden_merges_neighbouring_cliques_in_a_ring_of_k5s()
     {
-        var ring = Enumerable.Range(0, 30).SelectMany(k => Enumerable.Range(0, 5).SelectMany(i => Enumerable.Range(i + 1, 4 - i).Select(j => (5 * k + i, 5 * k + j)))
-            .Append((5 * k + 4, (5 * k + 5) % 150))).ToArray();
-        var id = _host.Edges(150, ring);
+        var id = _host.Edges(150, RingOfK5s);
         Assert.Equal(15, TestHost.Call(Tools.Discover, "leiden", new { graphId = id }).GetProperty("communityCount").GetInt32());
         Assert.Equal(15, TestHost.Call(Tools.Discover, "leiden", new { graphId = id, nIterations = -1 }).GetProperty("communityCount").GetInt32());
         var karate = TestHost.Call(Tools.Discover, "leiden", new { graphId = _host.Graph(new { graphType = "karate" }) });
         Assert.Equal(4, karate.GetProperty("communityCount").GetInt32());
         Assert.Equal(0.4198, karate.GetProperty("modularity").GetDouble(), 4);
+    }
+
+    [Fact]
+    public void Discover_leiden_cpm_weighs_aggregated_nodes_by_their_vertices()
+    {
+        var id = _host.Edges(150, RingOfK5s);
+        foreach (var (resolution, count) in new[] { (0.5, 30), (0.03, 15) })
+            foreach (var nIterations in new[] { 2, -1 })
+                Assert.Equal(count, TestHost.Call(Tools.Discover, "leiden", new { graphId = id, objective = "CPM", resolution, nIterations }).GetProperty("communityCount").GetInt32());
     }
 
     [Fact]
