@@ -224,6 +224,7 @@ public class AnomalyDetectionService
             // disc is the DFS visit order; low starts equal to it and is lowered to the earliest
             // disc reachable through a single back edge from this subtree.
             disc[u] = low[u] = time++;
+            var parentEdgeSkipped = false;
             
             foreach (var v in adjList[u])
             {
@@ -244,10 +245,14 @@ public class AnomalyDetectionService
                         }
                     }
                 }
-                else if (v != parent)
+                else if (v == parent && !parentEdgeSkipped)
                 {
-                    // Skipping only the vertex id of the parent means a second parallel edge to
-                    // the parent is never seen as a back edge.
+                    // Only the tree edge to the parent is skipped; a second, parallel edge to the
+                    // parent counts as a back edge.
+                    parentEdgeSkipped = true;
+                }
+                else
+                {
                     low[u] = Math.Min(low[u], disc[v]);
                 }
             }

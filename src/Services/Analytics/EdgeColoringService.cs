@@ -460,11 +460,11 @@ public class EdgeColoringService
             return (true, "Bipartite (König's theorem)");
         }
 
-        // Check if maximum degree is 2
+        // A non-bipartite graph with maximum degree 2 holds an odd cycle, which needs 3 colours
         int delta = adjList.Values.Max(n => n.Count);
         if (delta <= 2)
         {
-            return (true, "Δ ≤ 2");
+            return (false, "Δ = 2 with an odd cycle (Class 2)");
         }
 
         // Check if complete graph with even number of vertices

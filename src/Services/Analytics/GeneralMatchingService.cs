@@ -178,9 +178,9 @@ public class GeneralMatchingService
 
         foreach (var edge in sortedEdges)
         {
-            // An edge is taken only if neither endpoint is already used, which keeps the set a
-            // valid matching.
-            if (!matchedVertices.Contains(edge.Source) && !matchedVertices.Contains(edge.Target))
+            // An edge is taken only if it is no self-loop and neither endpoint is already used,
+            // which keeps the set a valid matching.
+            if (edge.Source != edge.Target && !matchedVertices.Contains(edge.Source) && !matchedVertices.Contains(edge.Target))
             {
                 result.Edges.Add((edge.Source, edge.Target, edge.Id));
                 matchedVertices.Add(edge.Source);
@@ -207,7 +207,7 @@ public class GeneralMatchingService
 
         foreach (var edge in sortedEdges)
         {
-            if (!matchedVertices.Contains(edge.Source) && !matchedVertices.Contains(edge.Target))
+            if (edge.Source != edge.Target && !matchedVertices.Contains(edge.Source) && !matchedVertices.Contains(edge.Target))
             {
                 result.Edges.Add((edge.Source, edge.Target, edge.Id, edge.Weight));
                 result.TotalWeight += edge.Weight;
@@ -300,8 +300,8 @@ public class GeneralMatchingService
     {
         var result = MaximumMatching(graph, timeoutSeconds);
 
-        // For odd n, maximum matching should be (n-1)/2
-        var targetSize = (graph.VertexCount - 1) / 2;
+        // Near-perfect leaves at most one vertex unmatched: (n-1)/2 edges for odd n, n/2 for even n
+        var targetSize = graph.VertexCount / 2;
 
         if (result.Size >= targetSize)
         {
@@ -550,7 +550,7 @@ public class GeneralMatchingService
         }
 
         // Build result
-        var edgeLookup = graph.Edges.ToDictionary(e => new { u = Math.Min(e.Source, e.Target), v = Math.Max(e.Source, e.Target) }, e => e.Id);
+        var edgeLookup = graph.Edges.GroupBy(e => new { u = Math.Min(e.Source, e.Target), v = Math.Max(e.Source, e.Target) }).ToDictionary(g => g.Key, g => g.First().Id);
 
         foreach (var u in leftVertices)
         {

@@ -43,15 +43,15 @@ namespace IgraphMcp.Services.Analytics
                 IsWeighted = graph.IsWeighted
             };
 
-            // Copy vertices (except v)
-            foreach (var vertex in graph.Vertices.Where(x => x.Id != v))
+            // Copy vertices (except v, unless v is u itself, as for a self-loop)
+            foreach (var vertex in graph.Vertices.Where(x => x.Id != v || u == v))
             {
                 // The surviving vertex keeps id u, and v is appended to its label: an unlabeled
                 // u=2 merged with v=9 becomes "2+9".
                 result.Vertices.Add(new Vertex
                 {
                     Id = vertex.Id,
-                    Label = vertex.Id == u ? $"{vertex.Label ?? u.ToString()}+{v}" : vertex.Label,
+                    Label = vertex.Id == u && u != v ? $"{vertex.Label ?? u.ToString()}+{v}" : vertex.Label,
                     Attributes = vertex.Attributes != null
                         ? new Dictionary<string, object>(vertex.Attributes)
                         : new Dictionary<string, object>()
@@ -143,8 +143,9 @@ namespace IgraphMcp.Services.Analytics
             var maxGDegree = g.Vertices.Max(v => gAdj[v.Id].Count);
             var maxHDegree = h.Vertices.Max(v => hAdj[v.Id].Count);
 
-            // This rejects patterns whose highest degree is larger than any degree in g.
-            if (maxHDegree > maxGDegree)
+            // Contraction can raise degrees, so only a graph of maximum degree 2 or less (paths and
+            // cycles) rules out a pattern with a higher degree.
+            if (Math.Min(maxHDegree, 3) > maxGDegree)
             {
                 result.Message = $"Pattern max degree ({maxHDegree}) exceeds graph max degree ({maxGDegree})";
                 return result;
@@ -213,9 +214,10 @@ namespace IgraphMcp.Services.Analytics
                     if (usedVertices.Contains(vertex)) continue;
 
                     int gDegree = gAdj[vertex].Count;
-                    // A root with smaller degree than its pattern vertex is skipped as a
-                    // candidate.
-                    if (gDegree < hDegree) continue;
+                    // A branch set grows beyond its root, so a root is skipped only when its
+                    // degree is below min(pattern degree, 3): a branch set with three or more
+                    // outside links always holds a vertex of degree 3 or more.
+                    if (gDegree < Math.Min(hDegree, 3)) continue;
 
                     branchSets[currentHV] = new HashSet<int> { vertex };
                     usedVertices.Add(vertex);
@@ -395,7 +397,10 @@ namespace IgraphMcp.Services.Analytics
             if (hasK33)
                 return (false, "Contains K₃,₃ minor");
 
-            return (true, "No K₅ or K₃,₃ minor found (graph is planar)");
+            // Finding no minor proves nothing, as the search may time out or miss one, so the
+            // planarity test decides.
+            var planarity = new PlanarityService().IsPlanar(g);
+            return (planarity.IsPlanar, planarity.Reason);
         }
 
         private Graph CreateCompleteGraph(int n)

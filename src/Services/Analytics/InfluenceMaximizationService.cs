@@ -331,8 +331,8 @@ public class InfluenceMaximizationService
         var activated = new HashSet<int>(seeds);
         var queue = new Queue<int>(seeds);
 
-        // Get in-degrees for weighted cascade
-        var inDegrees = adjList.ToDictionary(kv => kv.Key, kv => Math.Max(1, kv.Value.Count));
+        // Get in-degrees for weighted cascade: how often each node is some node's neighbour
+        var inDegrees = adjList.Values.SelectMany(n => n).GroupBy(v => v).ToDictionary(g => g.Key, g => g.Count());
 
         while (queue.Count > 0)
         {
@@ -367,6 +367,11 @@ public class InfluenceMaximizationService
         // Thresholds are drawn once per cascade, which is what makes each run a separate random
         // sample of the threshold model.
         var thresholds = adjList.Keys.ToDictionary(v => v, _ => random.NextDouble());
+        // A node is swayed by the nodes with an edge into it, its in-neighbours
+        var inNeighbors = adjList.Keys.ToDictionary(v => v, _ => new List<int>());
+        foreach (var (source, targets) in adjList)
+            foreach (var target in targets)
+                inNeighbors[target].Add(source);
 
         bool changed = true;
 
@@ -383,13 +388,13 @@ public class InfluenceMaximizationService
                 double sum = 0;
                 double totalWeight = 0;
 
-                foreach (var neighbor in adjList[node])
+                foreach (var neighbor in inNeighbors[node])
                 {
                     // Weights are read in the neighbour-to-node direction. A missing entry falls
                     // back to 1/degree, and the sum is then normalized by the total weight, so the
                     // influence stays in [0, 1].
                     double weight = edgeWeights.GetValueOrDefault((neighbor, node), 
-                        1.0 / adjList[node].Count);
+                        1.0 / inNeighbors[node].Count);
                     totalWeight += weight;
 
                     if (activated.Contains(neighbor))

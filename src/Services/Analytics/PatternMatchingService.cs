@@ -196,6 +196,14 @@ public class PatternMatchingService
                                 consistent = false;
                                 break;
                             }
+                            // A directed pattern edge may point from the assigned neighbour into pv
+                            pEdge = GetEdge(patternEdgeLookup!, neighbor, pv);
+                            gEdge = GetEdge(graphEdgeLookup!, assignedNeighbor, gv);
+                            if (pEdge != null && gEdge != null && !edgeMatcher(pEdge, gEdge))
+                            {
+                                consistent = false;
+                                break;
+                            }
                         }
                     }
                 }
@@ -591,6 +599,11 @@ public class PatternMatchingService
             return (false, "Timeout - unable to determine");
         }
 
+        if (graph.VertexCount == 0)
+        {
+            return (true, "No vertices");
+        }
+
         // For vertex transitivity, we need automorphisms that map v0 to every other vertex
         var v0 = graph.Vertices[0].Id;
         var reachableFromV0 = new HashSet<int> { v0 };
@@ -645,21 +658,21 @@ public class PatternMatchingService
         // runs on the same graph.
         var rng = new Random(42); // Fixed seed for reproducibility
 
-        foreach (var subset in GetCombinations(vertices, patternSize))
+        // When sampling, distinct random subsets are drawn instead of walking every combination,
+        // which would only reach the start of the combination order before the timeout.
+        var subsets = useSampling
+            ? Enumerable.Repeat(0, int.MaxValue).Select(_ => vertices.OrderBy(_ => rng.Next()).Take(patternSize).Order().ToList())
+                .DistinctBy(s => string.Join(",", s)).Take(maxCandidates)
+            : GetCombinations(vertices, patternSize);
+
+        foreach (var subset in subsets)
         {
             if (stopwatch.Elapsed.TotalSeconds > timeoutSeconds)
             {
                 break;
             }
 
-            // When sampling, skip subsets with probability (1 - maxCandidates/totalCombinations)
-            if (useSampling && rng.NextDouble() > (double)maxCandidates / totalCombinations)
-            {
-                continue;
-            }
-
-            // Hard stop even when sampling keeps more subsets than expected, so at most
-            // maxCandidates subgraphs are ever induced.
+            // Hard stop, so at most maxCandidates subgraphs are ever induced.
             if (++sampleCount > maxCandidates)
             {
                 break;
@@ -685,8 +698,10 @@ public class PatternMatchingService
             }
             else
             {
-                // Count actual occurrences of this pattern
-                var count = CountPatternOccurrences(graph, subgraph, minSupport + 10, 2).count;
+                // Count actual occurrences of this pattern: each one is matched once per
+                // automorphism of the pattern, so the matches are divided by their number
+                var automorphisms = (int)AutomorphismGroupOrder(subgraph, 2);
+                var count = CountPatternOccurrences(graph, subgraph, (minSupport + 10) * automorphisms, 2).count / automorphisms;
                 if (count >= minSupport)
                 {
                     patternCounts[hash] = new FrequentPattern

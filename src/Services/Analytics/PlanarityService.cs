@@ -556,6 +556,31 @@ public class PlanarityService
                 return (false, "Contains K₄ minor - not series-parallel");
             }
         }
+        else
+        {
+            // Above 15 vertices the minor search is too slow. A graph has no K₄ minor exactly when
+            // taking away a vertex of degree 2 or less, joining its two neighbours, empties it.
+            var adj = graph.Vertices.ToDictionary(v => v.Id, _ => new HashSet<int>());
+            foreach (var e in graph.Edges.Where(e => e.Source != e.Target))
+            {
+                adj[e.Source].Add(e.Target);
+                adj[e.Target].Add(e.Source);
+            }
+            while (adj.Count > 0)
+            {
+                var (v, neighbors) = adj.FirstOrDefault(kv => kv.Value.Count <= 2);
+                if (neighbors == null)
+                {
+                    return (false, "Every vertex left has degree 3 or more - contains K₄ minor, not series-parallel");
+                }
+                foreach (var w in neighbors)
+                {
+                    adj[w].Remove(v);
+                    adj[w].UnionWith(neighbors.Where(x => x != w));
+                }
+                adj.Remove(v);
+            }
+        }
         
         return (true, "No K₄ minor found - graph is series-parallel");
     }
@@ -625,8 +650,8 @@ public class PlanarityService
         
         var result = new CrossingNumberResult();
         
-        // If already planar, crossing number is 0
-        if (m <= 3 * n - 6)
+        // If already planar, crossing number is 0; fewer than three vertices always are
+        if (n < 3 || m <= 3 * n - 6)
         {
             result.LowerBound = 0;
             result.Explanation = "Graph satisfies planar bound, may have crossing number 0";

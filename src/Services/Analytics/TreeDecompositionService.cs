@@ -19,7 +19,7 @@ public class TreeDecompositionService
 
         var adj = BuildAdjacencyDict(graph);
         var bags = new List<HashSet<int>>();
-        var vertexToBagIndex = new Dictionary<int, int>();
+        var parentlessBags = new List<int>();
         var treeEdges = new List<(int, int)>();
 
 
@@ -45,30 +45,15 @@ public class TreeDecompositionService
             treeWidth = Math.Max(treeWidth, bag.Count);
 
 
-            // The new bag is linked to the bag that most recently held the first bag member found
-            // with an earlier bag; iteration order of the HashSet decides which one that is.
-            int? parentBagIndex = null;
-            foreach (var u in bag)
+            // Every earlier bag still without a parent that holds v gets the new bag as parent: v is
+            // the first of that bag's other vertices to be eliminated, and the fill-in put the rest
+            // of them into the new bag as well.
+            foreach (var child in parentlessBags.Where(b => bags[b].Contains(v)).ToList())
             {
-                if (vertexToBagIndex.TryGetValue(u, out var prevBag))
-                {
-                    parentBagIndex = prevBag;
-                    break;
-                }
+                treeEdges.Add((child, bagIndex));
+                parentlessBags.Remove(child);
             }
-
-            if (parentBagIndex.HasValue)
-            {
-                treeEdges.Add((parentBagIndex.Value, bagIndex));
-            }
-
-
-            // Recording the bag after linking matters: doing it first would make every vertex
-            // point at the new bag, and the parent lookup would find the bag itself.
-            foreach (var u in bag)
-            {
-                vertexToBagIndex[u] = bagIndex;
-            }
+            parentlessBags.Add(bagIndex);
 
 
             // Fill-in edges turn the remaining neighbours into a clique, so later bags see the
@@ -86,6 +71,13 @@ public class TreeDecompositionService
             // v is removed only after the fill-in, since the neighbour list was computed against
             // the set that still held v.
             remaining.Remove(v);
+        }
+
+        // One bag per connected component is left without a parent; their bags share no vertex,
+        // so chaining them keeps the decomposition a single tree.
+        for (var i = 1; i < parentlessBags.Count; i++)
+        {
+            treeEdges.Add((parentlessBags[i - 1], parentlessBags[i]));
         }
 
         var result = new TreeDecompositionResult
@@ -123,7 +115,7 @@ public class TreeDecompositionService
 
         var adj = BuildAdjacencyDict(graph);
         var bags = new List<HashSet<int>>();
-        var vertexToBagIndex = new Dictionary<int, int>();
+        var parentlessBags = new List<int>();
         var treeEdges = new List<(int, int)>();
 
         var remaining = adj.Keys.ToHashSet();
@@ -175,21 +167,14 @@ public class TreeDecompositionService
             treeWidth = Math.Max(treeWidth, bag.Count);
 
 
-            // Links to the earlier bag of the first member that already had one, then stops, so
-            // each bag gets at most one parent edge.
-            foreach (var u in bag)
+            // As in min-degree: the new bag is the parent of every parentless earlier bag holding
+            // the eliminated vertex.
+            foreach (var child in parentlessBags.Where(b => bags[b].Contains(bestVertex)).ToList())
             {
-                if (vertexToBagIndex.TryGetValue(u, out var prevBag))
-                {
-                    treeEdges.Add((prevBag, bagIndex));
-                    break;
-                }
+                treeEdges.Add((child, bagIndex));
+                parentlessBags.Remove(child);
             }
-
-            foreach (var u in bag)
-            {
-                vertexToBagIndex[u] = bagIndex;
-            }
+            parentlessBags.Add(bagIndex);
 
 
             for (var i = 0; i < neighbors2.Count; i++)
@@ -202,6 +187,13 @@ public class TreeDecompositionService
             }
 
             remaining.Remove(bestVertex);
+        }
+
+        // One bag per connected component is left without a parent; their bags share no vertex,
+        // so chaining them keeps the decomposition a single tree.
+        for (var i = 1; i < parentlessBags.Count; i++)
+        {
+            treeEdges.Add((parentlessBags[i - 1], parentlessBags[i]));
         }
 
         var result = new TreeDecompositionResult
