@@ -404,7 +404,7 @@ public class GraphAnalyzer
                     xNew[i] /= norm;
             }
 
-            double diff = x.Zip(xNew, (a, b) => Math.Abs(a - b)).Max();
+            double diff = x.Zip(xNew, (a, b) => Math.Abs(a - b)).DefaultIfEmpty().Max();
             // diff is measured before the copy. xNew is still the result at the end, both after
             // convergence and when the iterations run out.
             Array.Copy(xNew, x, n);
@@ -1062,9 +1062,11 @@ public class GraphAnalyzer
             vertexToCommunity = newVertexToCommunity;
         }
 
+        // community[i] is vertex i's node at the last level; vertexToCommunity holds that level's
+        // coarse partition from the local moves.
         var vertexCommunities = new Dictionary<int, int>();
         for (int i = 0; i < vertices.Count; i++)
-            vertexCommunities[vertices[i]] = community[i];
+            vertexCommunities[vertices[i]] = vertexToCommunity[community[i]];
 
         return CreateCommunityResult("Leiden", vertexCommunities, graph);
     }
@@ -1693,6 +1695,7 @@ public class GraphAnalyzer
         {
             visited.Add(u);
             disc[u] = low[u] = time++;
+            var parentEdgeSkipped = false;
 
             foreach (int v in adjList[u])
             {
@@ -1707,7 +1710,13 @@ public class GraphAnalyzer
                     if (low[v] > disc[u])
                         bridges.Add((Math.Min(u, v), Math.Max(u, v)));
                 }
-                else if (parent.TryGetValue(u, out int p) && v != p)
+                else if (v == parent[u] && !parentEdgeSkipped)
+                {
+                    // Only the tree edge to the parent is skipped; a parallel edge to it is a
+                    // back edge.
+                    parentEdgeSkipped = true;
+                }
+                else
                 {
                     low[u] = Math.Min(low[u], disc[v]);
                 }
@@ -2368,6 +2377,11 @@ public class GraphAnalyzer
                 adjList[edge.Target].Add(edge.Source);
         }
 
+        // Without edges the start given is a default 0, which need not be a vertex: the path is the
+        // first vertex alone.
+        if (graph.EdgeCount == 0)
+            return graph.Vertices.Take(1).Select(v => v.Id).ToList();
+
         int start = startVertex ?? graph.Vertices.FirstOrDefault(v => adjList[v.Id].Count > 0)?.Id ?? 0;
 
         // Hierholzer's algorithm
@@ -2603,7 +2617,8 @@ public class GraphAnalyzer
         if (graph.VertexCount == 0)
             return (coloring, 0);
 
-        var adjacencyList = graph.GetAdjacencyList();
+        // Colouring ignores direction: both ends of an arc need different colours.
+        var adjacencyList = BuildDirectedAdjacencyList(graph, "all");
         var order = adjacencyList.ToDictionary(kv => kv.Key, kv => kv.Value.Count)
             .OrderByDescending(kv => kv.Value)
             .Select(kv => kv.Key)
@@ -2635,7 +2650,7 @@ public class GraphAnalyzer
         if (graph.VertexCount == 0)
             return (0, 0, "Empty graph has chromatic number 0");
 
-        var adjacencyList = graph.GetAdjacencyList();
+        var adjacencyList = BuildDirectedAdjacencyList(graph, "all");
         int cliqueNumber = FindCliqueNumber(graph);
         int n = graph.VertexCount;
         int m = graph.EdgeCount;

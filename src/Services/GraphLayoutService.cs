@@ -142,6 +142,8 @@ public class GraphLayoutService
     {
         var positions = new Dictionary<int, (double x, double y)>();
         var radius = options.Scale;
+        if (graph.VertexCount == 0)
+            return new LayoutResult { Algorithm = "star", Positions = positions, Iterations = 0 };
 
         // Find the vertex with highest degree - will be the center
         var degrees = new Dictionary<int, int>();
@@ -194,6 +196,8 @@ public class GraphLayoutService
     private LayoutResult ShellLayout(Graph graph, LayoutOptions options)
     {
         var positions = new Dictionary<int, (double x, double y)>();
+        if (graph.VertexCount == 0)
+            return new LayoutResult { Algorithm = "shell", Positions = positions, Iterations = 0 };
 
         // Find the vertex with highest degree - will be the center
         var degrees = new Dictionary<int, int>();
