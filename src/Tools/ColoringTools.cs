@@ -41,7 +41,7 @@ Example: action='vizing_class', paramsJson='{""graphId"":1}'")]
     {
         try
         {
-            var paramsDoc = JsonDocument.Parse(paramsJson);
+            using var paramsDoc = JsonDocument.Parse(paramsJson);
             var root = paramsDoc.RootElement;
 
             return action.ToLower() switch

@@ -75,6 +75,10 @@ Example: action='set_vertex_attrs_bulk', paramsJson='{""graphId"":1,""attributes
         {
             return JsonSerializer.Serialize(new { success = false, error = $"Invalid JSON: {ex.Message}" });
         }
+        catch (Exception ex) when (ex is KeyNotFoundException or InvalidOperationException or FormatException)
+        {
+            return JsonSerializer.Serialize(new { success = false, error = $"Invalid parameters: {ex.Message}" });
+        }
     }
 
     private string SetVertexAttribute(JsonElement p)
@@ -412,6 +416,10 @@ Example: action='export_edgelist', paramsJson='{""graphId"":1,""filePath"":""C:/
         catch (JsonException ex)
         {
             return JsonSerializer.Serialize(new { success = false, error = $"Invalid JSON: {ex.Message}" });
+        }
+        catch (Exception ex) when (ex is KeyNotFoundException or InvalidOperationException or FormatException)
+        {
+            return JsonSerializer.Serialize(new { success = false, error = $"Invalid parameters: {ex.Message}" });
         }
     }
 
@@ -764,6 +772,10 @@ Example: action='neighbors', paramsJson='{""graphId"":1,""vertexId"":0,""directi
         {
             return JsonSerializer.Serialize(new { success = false, error = $"Invalid JSON: {ex.Message}" });
         }
+        catch (Exception ex) when (ex is KeyNotFoundException or InvalidOperationException or FormatException)
+        {
+            return JsonSerializer.Serialize(new { success = false, error = $"Invalid parameters: {ex.Message}" });
+        }
     }
 
     private string FindVertices(JsonElement p)
@@ -1004,6 +1016,12 @@ Example: action='neighbors', paramsJson='{""graphId"":1,""vertexId"":0,""directi
                 cond.LogicalOp = currentOp ?? "AND";
                 conditions.Add(cond);
                 currentOp = null;
+            }
+            else
+            {
+                // A condition no pattern reads is refused rather than dropped, which would widen
+                // the filter.
+                throw new FormatException($"Cannot parse condition \"{trimmed}\" in where clause");
             }
         }
 

@@ -50,7 +50,7 @@ Example: action='graph_center', paramsJson='{""graphId"":1}'")]
     {
         try
         {
-            var paramsDoc = JsonDocument.Parse(paramsJson);
+            using var paramsDoc = JsonDocument.Parse(paramsJson);
             var root = paramsDoc.RootElement;
 
             return action.ToLower() switch

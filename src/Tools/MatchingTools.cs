@@ -36,7 +36,7 @@ Example: action='is_matching', paramsJson='{""graphId"":1,""edges"":[[0,3],[1,4]
     {
         try
         {
-            var paramsDoc = JsonDocument.Parse(paramsJson);
+            using var paramsDoc = JsonDocument.Parse(paramsJson);
             var root = paramsDoc.RootElement;
 
             return action.ToLower() switch

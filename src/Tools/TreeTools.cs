@@ -38,7 +38,7 @@ Example: action='from_prufer', paramsJson='{""sequence"":[1,1,2],""name"":""From
     {
         try
         {
-            var paramsDoc = JsonDocument.Parse(paramsJson);
+            using var paramsDoc = JsonDocument.Parse(paramsJson);
             var root = paramsDoc.RootElement;
 
             return action.ToLower() switch
