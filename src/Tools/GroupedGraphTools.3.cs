@@ -373,8 +373,10 @@ public partial class GroupedGraphTools
             return JsonSerializer.Serialize(new { success = false, error = $"Graph {gid} not found" });
 
         var adj = GetAdjacencySet(graph);
-        // The vertices come from the caller as given, with no check that they exist or are
-        // distinct. Indexing adj below assumes every id is a key in the adjacency map.
+        // The vertices come from the caller as given, with no check that they are distinct; a
+        // vertex missing from the graph is refused, as adj is indexed by every id below.
+        if (vertexList.Any(v => !adj.ContainsKey(v)))
+            return JsonSerializer.Serialize(new { success = false, error = $"Vertex {vertexList.First(v => !adj.ContainsKey(v))} not found in graph {gid}" });
         var isClique = IsClique(vertexList, adj);
         var missingEdges = new List<int[]>();
 
@@ -529,6 +531,8 @@ public partial class GroupedGraphTools
             return JsonSerializer.Serialize(new { success = false, error = $"Graph {gid} not found" });
 
         var adj = GetAdjacencySet(graph);
+        if (vertexList.Any(v => !adj.ContainsKey(v)))
+            return JsonSerializer.Serialize(new { success = false, error = $"Vertex {vertexList.First(v => !adj.ContainsKey(v))} not found in graph {gid}" });
         var isIndependent = IsIndependentSet(vertexList, adj);
         var presentEdges = new List<int[]>();
 

@@ -30,6 +30,9 @@ public partial class GroupedGraphTools
 
         // Upper bounds: max degree + 1, Brooks' theorem, greedy coloring
         var adjacencySet = GetAdjacencySet(graph);
+        // Colouring ignores direction: both ends of an arc need different colours.
+        foreach (var e in graph.Edges)
+            adjacencySet[e.Target].Add(e.Source);
         // Max throws on an empty sequence, so a graph with no vertices fails here rather than
         // returning bounds. Δ+1 is reported as the Brooks bound even though it is the plain
         // max-degree bound.
@@ -396,8 +399,7 @@ Example: action='get_license_status', paramsJson='{}'")]
         try
         {
             // Empty params give a default JsonElement. Actions that read properties, such as
-            // delete, then throw InvalidOperationException, which the JsonException catch does not
-            // handle.
+            // delete, then throw InvalidOperationException, which the catch below answers.
             var p = string.IsNullOrWhiteSpace(paramsJson) ? default : JsonDocument.Parse(paramsJson).RootElement;
             // ToLower makes action names case-insensitive. "license" is an unlisted alias of
             // get_license_status, and "info" and "about" return the same payload.
@@ -419,6 +421,10 @@ Example: action='get_license_status', paramsJson='{}'")]
         catch (JsonException ex)
         {
             return JsonSerializer.Serialize(new { success = false, error = $"Invalid JSON: {ex.Message}" });
+        }
+        catch (Exception ex) when (ex is KeyNotFoundException or InvalidOperationException or FormatException)
+        {
+            return JsonSerializer.Serialize(new { success = false, error = $"Invalid parameters: {ex.Message}" });
         }
     }
 

@@ -506,7 +506,8 @@ Example: action='maximize_influence', paramsJson='{""graphId"":1,""k"":5,""simul
     {
         try
         {
-            var p = JsonDocument.Parse(paramsJson).RootElement;
+            using var doc = JsonDocument.Parse(paramsJson);
+            var p = doc.RootElement;
 
             return action.ToLower() switch
             {

@@ -229,7 +229,8 @@ public partial class GroupedGraphTools
             probability);
 
         // Both influencePercentage and the message divide expected influence by the vertex count.
-        // For example, 12.5 influenced vertices out of 50 gives 25.0.
+        // For example, 12.5 influenced vertices out of 50 gives 25.0; with no vertices the
+        // percentage is 0, as JSON holds no NaN.
         return JsonSerializer.Serialize(new
         {
             success = true,
@@ -238,7 +239,7 @@ public partial class GroupedGraphTools
             expectedInfluence = Math.Round(result.ExpectedInfluence, 2),
             probability,
             simulations,
-            influencePercentage = Math.Round(100.0 * result.ExpectedInfluence / graph.VertexCount, 1),
+            influencePercentage = graph.VertexCount > 0 ? Math.Round(100.0 * result.ExpectedInfluence / graph.VertexCount, 1) : 0,
             message = $"Seed set of {k} vertices expected to influence {result.ExpectedInfluence:F1} vertices ({100.0 * result.ExpectedInfluence / graph.VertexCount:F1}% of network)"
         });
     }

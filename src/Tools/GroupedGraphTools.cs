@@ -479,9 +479,9 @@ Example: action='analyze', paramsJson='{""graphId"":1}'")]
             {
                 hasZeroEigenvalue = !signless,
                 isSymmetric = !graph.IsDirected,
-                spectrumRange = normalized ? "[0, 2]" : "≥ 0"
+                spectrumRange = normalized && !signless ? "[0, 2]" : "≥ 0"
             },
-            interpretation = normalized
+            interpretation = normalized && !signless
                 ? "Normalized Laplacian has eigenvalues in [0,2]. λ₂ (algebraic connectivity) measures connectivity."
                 : signless
                     ? "Signless Laplacian Q = D + A. Smallest eigenvalue = 0 iff graph is bipartite."
