@@ -87,5 +87,13 @@ public class AnalyticsTests
         var k4 = _host.Graph(new { vertices = 4 }, "create_complete");
         Assert.True(Ask("has_minor", new { graphId = k5, patternGraphId = k4 }).GetProperty("hasMinor").GetBoolean());
         Assert.False(Ask("has_minor", new { graphId = path, patternGraphId = k4 }).GetProperty("hasMinor").GetBoolean());
+
+        // Contraction raises degrees: two joined vertices of degree 3 hold a star with four leaves,
+        // and K5 with one vertex split into two adjacent vertices of degree 3 still has a K5 minor.
+        var star = _host.Edges(5, new[] { (4, 0), (4, 1), (4, 2), (4, 3) });
+        var twoHubs = _host.Edges(6, new[] { (0, 1), (0, 2), (0, 3), (1, 4), (1, 5) });
+        Assert.True(Ask("has_minor", new { graphId = twoHubs, patternGraphId = star }).GetProperty("hasMinor").GetBoolean());
+        var splitK5 = _host.Edges(6, new[] { (0, 1), (0, 2), (0, 3), (1, 2), (1, 3), (2, 3), (4, 5), (4, 0), (4, 1), (5, 2), (5, 3) });
+        Assert.True(Ask("has_minor", new { graphId = splitK5, patternGraphId = k5 }).GetProperty("hasMinor").GetBoolean());
     }
 }

@@ -19,6 +19,9 @@ public class CombinatoricsTests
         Assert.Equal(4, Ask("independence_number", new { graphId = petersen }).GetProperty("independenceNumber").GetInt32());
         Assert.Equal(6, Ask("vertex_cover_number", new { graphId = petersen }).GetProperty("vertexCoverNumber").GetInt32());
         Assert.Equal(2, Ask("chromatic_bounds", new { graphId = petersen }).GetProperty("lowerBound").GetInt32());
+        // Colours ignore direction, so a directed triangle needs three.
+        var directedTriangle = _host.Edges(3, new[] { (0, 1), (1, 2), (2, 0) }, directed: true);
+        Assert.Equal(3, Ask("chromatic_bounds", new { graphId = directedTriangle }).GetProperty("upperBound").GetInt32());
 
         var chromatic = Ask("chromatic_number", new { graphId = petersen });
         Assert.Equal(3, chromatic.GetProperty("chromaticNumber").GetInt32());

@@ -96,6 +96,7 @@ public class GeneratorPlanarityTests
         var bound = Planarity("crossing_number_bound", k33);
         Assert.Equal(0, bound.GetProperty("lowerBound").GetInt32());
         Assert.Equal(JsonValueKind.Null, bound.GetProperty("isPlanar").ValueKind);
+        Assert.Equal(0, Planarity("crossing_number_bound", _host.Edges(2, new[] { (0, 1) })).GetProperty("lowerBound").GetInt32());
 
         var large = Planarity("find_kuratowski", Generate("tutte_coxeter", "{}").GetProperty("graphId").GetInt32());
         Assert.False(large.GetProperty("foundKuratowski").GetBoolean());

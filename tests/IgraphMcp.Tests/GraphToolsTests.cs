@@ -125,6 +125,17 @@ public class GraphToolsTests
     }
 
     [Fact]
+    public void Discover_leiden_answers_the_coarse_partition_of_planted_groups()
+    {
+        // Seven groups of 17 vertices: pairs inside a group are joined with probability 0.4,
+        // pairs across groups with 0.03.
+        var random = new Random(7);
+        var edges = Enumerable.Range(0, 119).SelectMany(i => Enumerable.Range(i + 1, 118 - i).Select(j => (i, j)))
+            .Where(e => random.NextDouble() < (e.i / 17 == e.j / 17 ? 0.4 : 0.03)).ToArray();
+        Assert.Equal(7, TestHost.Call(Tools.Discover, "leiden", new { graphId = _host.Edges(119, edges) }).GetProperty("communityCount").GetInt32());
+    }
+
+    [Fact]
     public void Discover_leiden_cpm_weighs_aggregated_nodes_by_their_vertices()
     {
         var id = _host.Edges(150, RingOfK5s);
@@ -193,6 +204,8 @@ public class GraphToolsTests
         Assert.Equal(new[] { 1, 3 }, neighbors.EnumerateArray().Select(v => v.GetProperty("id").GetInt32()));
         TestHost.Call(Data.Attributes, "set_vertex_attr", new { graphId = id, vertexId = 4, key = "kind", value = "leaf" });
         Assert.Equal(1, TestHost.Call(Data.Query, "find_vertices", new { graphId = id, where = "kind == 'leaf'" }).GetProperty("count").GetInt32());
+        // A condition that no pattern reads is refused, not dropped.
+        Assert.False(TestHost.Call(Data.Query, "find_vertices", new { graphId = id, where = "kind == \"leaf\"" }).GetProperty("success").GetBoolean());
     }
 
     [Fact]

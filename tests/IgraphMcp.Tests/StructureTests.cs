@@ -25,6 +25,8 @@ public class StructureTests
         Assert.Equal(2, radius.GetProperty("radius").GetInt32());
         Assert.Equal(new[] { 2 }, Ints(radius.GetProperty("center")));
         Assert.Equal(4, Structure("find_bridges", path).GetProperty("bridgeCount").GetInt32());
+        // A doubled edge is no bridge.
+        Assert.Equal(1, Structure("find_bridges", _host.Edges(3, new[] { (0, 1), (0, 1), (1, 2) })).GetProperty("bridgeCount").GetInt32());
         Assert.True(Structure("is_tree", path).GetProperty("isTree").GetBoolean());
     }
 
@@ -94,6 +96,10 @@ public class StructureTests
         Assert.Equal(4, TestHost.Call(coloring.Coloring, "chromatic_index", new { graphId = petersen }).GetProperty("chromaticIndex").GetInt32());
         Assert.Equal(2, TestHost.Call(coloring.Coloring, "vizing_class", new { graphId = petersen }).GetProperty("vizingClass").GetInt32());
         Assert.Equal(2, TestHost.Call(coloring.Coloring, "chromatic_bounds", new { graphId = petersen }).GetProperty("lowerBound").GetInt32());
+        // Colours ignore direction, so a directed triangle needs three.
+        var directedTriangle = _host.Edges(3, new[] { (0, 1), (1, 2), (2, 0) }, directed: true);
+        Assert.Equal(3, TestHost.Call(coloring.Coloring, "greedy_coloring", new { graphId = directedTriangle }).GetProperty("numColors").GetInt32());
+        Assert.Equal(3, TestHost.Call(coloring.Coloring, "chromatic_bounds", new { graphId = directedTriangle }).GetProperty("upperBound").GetInt32());
 
         var k33 = TestHost.Call(coloring.Coloring, "edge_coloring", new { graphId = _host.Graph(new { graphType = "bipartite" }) });
         Assert.Equal(3, k33.GetProperty("chromaticIndex").GetInt32());
