@@ -213,11 +213,10 @@ public class GraphAnalyzer
             int j = vertexIndex[edge.Target];
             double weight = graph.IsWeighted ? edge.Weight : 1;
 
-            // A later parallel edge overwrites an earlier one rather than keeping the lighter
-            // weight.
-            dist[i, j] = weight;
+            // Of parallel edges the lightest counts.
+            dist[i, j] = Math.Min(dist[i, j], weight);
             if (!graph.IsDirected)
-                dist[j, i] = weight;
+                dist[j, i] = Math.Min(dist[j, i], weight);
         }
 
         // Floyd–Warshall with k as the outer loop. Infinite entries stay infinite, because ∞+x is
