@@ -47,7 +47,8 @@ Example: action='ladder', paramsJson='{""rungs"":5}'")]
     {
         try
         {
-            var root = string.IsNullOrWhiteSpace(paramsJson) ? default : JsonDocument.Parse(paramsJson).RootElement;
+            using var paramsDoc = string.IsNullOrWhiteSpace(paramsJson) ? null : JsonDocument.Parse(paramsJson);
+            var root = paramsDoc?.RootElement ?? default;
 
             return action.ToLower() switch
             {
@@ -399,7 +400,7 @@ Example: action='find_kuratowski', paramsJson='{""graphId"":1}'")]
     {
         try
         {
-            var paramsDoc = JsonDocument.Parse(paramsJson);
+            using var paramsDoc = JsonDocument.Parse(paramsJson);
             var root = paramsDoc.RootElement;
             var service = new PlanarityService();
 
@@ -597,7 +598,7 @@ Example: action='find_pattern', paramsJson='{""graphId"":1,""patternGraphId"":2,
     {
         try
         {
-            var paramsDoc = JsonDocument.Parse(paramsJson);
+            using var paramsDoc = JsonDocument.Parse(paramsJson);
             var root = paramsDoc.RootElement;
             var service = new PatternMatchingService();
 
@@ -810,7 +811,7 @@ Example: action='has_tree_width_at_most', paramsJson='{""graphId"":1,""k"":3}'")
     {
         try
         {
-            var paramsDoc = JsonDocument.Parse(paramsJson);
+            using var paramsDoc = JsonDocument.Parse(paramsJson);
             var root = paramsDoc.RootElement;
             var service = new TreeDecompositionService();
 
@@ -1034,7 +1035,7 @@ Example: action='has_perfect_matching', paramsJson='{""graphId"":1}'")]
     {
         try
         {
-            var paramsDoc = JsonDocument.Parse(paramsJson);
+            using var paramsDoc = JsonDocument.Parse(paramsJson);
             var root = paramsDoc.RootElement;
             var service = new GeneralMatchingService();
 

@@ -1,5 +1,6 @@
 using ModelContextProtocol.Server;
 using System.ComponentModel;
+using System.Globalization;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using IgraphMcp.Services;
@@ -57,7 +58,8 @@ Example: action='set_vertex_attrs_bulk', paramsJson='{""graphId"":1,""attributes
     {
         try
         {
-            var p = JsonDocument.Parse(paramsJson).RootElement;
+            using var doc = JsonDocument.Parse(paramsJson);
+            var p = doc.RootElement;
             return action.ToLower() switch
             {
                 "set_vertex_attr" => SetVertexAttribute(p),
@@ -401,7 +403,8 @@ Example: action='export_edgelist', paramsJson='{""graphId"":1,""filePath"":""C:/
     {
         try
         {
-            var p = JsonDocument.Parse(paramsJson).RootElement;
+            using var doc = JsonDocument.Parse(paramsJson);
+            var p = doc.RootElement;
             return action.ToLower() switch
             {
                 "export" => ExportGraph(p),
@@ -757,7 +760,8 @@ Example: action='neighbors', paramsJson='{""graphId"":1,""vertexId"":0,""directi
     {
         try
         {
-            var p = JsonDocument.Parse(paramsJson).RootElement;
+            using var doc = JsonDocument.Parse(paramsJson);
+            var p = doc.RootElement;
             return action.ToLower() switch
             {
                 "find_vertices" => FindVertices(p),
@@ -1121,8 +1125,8 @@ Example: action='neighbors', paramsJson='{""graphId"":1,""vertexId"":0,""directi
         }
         else if (attrs.TryGetValue(cond.Field, out var attr))
         {
-            actualValue = attr?.ToString();
-            if (double.TryParse(actualValue, out var d)) numValue = d;
+            actualValue = attr is IFormattable number ? number.ToString(null, CultureInfo.InvariantCulture) : attr?.ToString();
+            if (double.TryParse(actualValue, CultureInfo.InvariantCulture, out var d)) numValue = d;
         }
 
         return cond.Operator switch
@@ -1132,11 +1136,11 @@ Example: action='neighbors', paramsJson='{""graphId"":1,""vertexId"":0,""directi
             "CONTAINS" => actualValue?.Contains(cond.Value, StringComparison.OrdinalIgnoreCase) ?? false,
             "STARTSWITH" => actualValue?.StartsWith(cond.Value, StringComparison.OrdinalIgnoreCase) ?? false,
             "ENDSWITH" => actualValue?.EndsWith(cond.Value, StringComparison.OrdinalIgnoreCase) ?? false,
-            ">" => numValue.HasValue && double.TryParse(cond.Value, out var gt) && numValue.Value > gt,
-            "<" => numValue.HasValue && double.TryParse(cond.Value, out var lt) && numValue.Value < lt,
-            ">=" => numValue.HasValue && double.TryParse(cond.Value, out var gte) && numValue.Value >= gte,
-            "<=" => numValue.HasValue && double.TryParse(cond.Value, out var lte) && numValue.Value <= lte,
-            "==num" => numValue.HasValue && double.TryParse(cond.Value, out var num) && Math.Abs(numValue.Value - num) < 0.0001,
+            ">" => numValue.HasValue && double.TryParse(cond.Value, CultureInfo.InvariantCulture, out var gt) && numValue.Value > gt,
+            "<" => numValue.HasValue && double.TryParse(cond.Value, CultureInfo.InvariantCulture, out var lt) && numValue.Value < lt,
+            ">=" => numValue.HasValue && double.TryParse(cond.Value, CultureInfo.InvariantCulture, out var gte) && numValue.Value >= gte,
+            "<=" => numValue.HasValue && double.TryParse(cond.Value, CultureInfo.InvariantCulture, out var lte) && numValue.Value <= lte,
+            "==num" => numValue.HasValue && double.TryParse(cond.Value, CultureInfo.InvariantCulture, out var num) && Math.Abs(numValue.Value - num) < 0.0001,
             _ => false
         };
     }

@@ -86,6 +86,14 @@ Example: action='graph_center', paramsJson='{""graphId"":1}'")]
                 error = $"Invalid JSON: {ex.Message}",
             });
         }
+        catch (Exception ex) when (ex is KeyNotFoundException or InvalidOperationException or FormatException)
+        {
+            return JsonSerializer.Serialize(new
+            {
+                success = false,
+                error = $"Invalid parameters: {ex.Message}",
+            });
+        }
     }
 
     private string CheckIsBipartite(JsonElement p)

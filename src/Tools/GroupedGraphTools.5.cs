@@ -33,10 +33,9 @@ public partial class GroupedGraphTools
         // Colouring ignores direction: both ends of an arc need different colours.
         foreach (var e in graph.Edges)
             adjacencySet[e.Target].Add(e.Source);
-        // Max throws on an empty sequence, so a graph with no vertices fails here rather than
-        // returning bounds. Δ+1 is reported as the Brooks bound even though it is the plain
-        // max-degree bound.
-        var maxDegree = adjacencySet.Values.Max(s => s.Count);
+        // A graph with no vertices has maximum degree 0. Δ+1 is reported as the Brooks bound even
+        // though it is the plain max-degree bound.
+        var maxDegree = adjacencySet.Values.Select(s => s.Count).DefaultIfEmpty().Max();
         var brooksBound = maxDegree + 1;
 
         // Greedy coloring bound
@@ -352,8 +351,10 @@ public partial class GroupedGraphTools
         for (int i = 0; i < k; i++)
         {
             // Multiplying before dividing keeps the result exact, because after step i the value
-            // is C(n, i+1), an integer. Large n can still overflow long without any error.
-            result = result * (n - i) / (i + 1);
+            // is C(n, i+1), an integer. The product is taken without overflow, and a value past
+            // long stays at long.MaxValue.
+            var next = (System.Numerics.BigInteger)result * (n - i) / (i + 1);
+            result = next > long.MaxValue ? long.MaxValue : (long)next;
         }
         return result;
     }
@@ -400,7 +401,8 @@ Example: action='get_license_status', paramsJson='{}'")]
         {
             // Empty params give a default JsonElement. Actions that read properties, such as
             // delete, then throw InvalidOperationException, which the catch below answers.
-            var p = string.IsNullOrWhiteSpace(paramsJson) ? default : JsonDocument.Parse(paramsJson).RootElement;
+            using var doc = string.IsNullOrWhiteSpace(paramsJson) ? null : JsonDocument.Parse(paramsJson);
+            var p = doc?.RootElement ?? default;
             // ToLower makes action names case-insensitive. "license" is an unlisted alias of
             // get_license_status, and "info" and "about" return the same payload.
             return action.ToLower() switch

@@ -418,7 +418,8 @@ Example: action='list_algorithms', paramsJson='{}'")]
         {
             // The root may be any JSON value. A non-object root makes the handlers' property
             // lookups throw.
-            var p = JsonDocument.Parse(paramsJson).RootElement;
+            using var doc = JsonDocument.Parse(paramsJson);
+            var p = doc.RootElement;
             // Action names are matched after lower-casing, so "Compute" and "COMPUTE" both work.
             return action.ToLower() switch
             {
@@ -591,7 +592,8 @@ Example: action='presets', paramsJson='{}'")]
         {
             // The parameters are parsed before dispatch, so even "presets" needs valid JSON, for
             // example "{}".
-            var p = JsonDocument.Parse(paramsJson).RootElement;
+            using var doc = JsonDocument.Parse(paramsJson);
+            var p = doc.RootElement;
             // Action names are lower-cased before matching, so mixed case is accepted.
             return action.ToLower() switch
             {

@@ -287,9 +287,10 @@ Example: action='layouts', paramsJson='{}'")]
     {
         try
         {
-            var p = !string.IsNullOrWhiteSpace(paramsJson)
-                ? JsonDocument.Parse(paramsJson).RootElement
-                : default;
+            using var doc = !string.IsNullOrWhiteSpace(paramsJson)
+                ? JsonDocument.Parse(paramsJson)
+                : null;
+            var p = doc?.RootElement ?? default;
 
             return action.ToLower() switch
             {
@@ -302,6 +303,10 @@ Example: action='layouts', paramsJson='{}'")]
         catch (JsonException ex)
         {
             return JsonSerializer.Serialize(new { success = false, error = $"Invalid JSON: {ex.Message}" });
+        }
+        catch (Exception ex) when (ex is KeyNotFoundException or InvalidOperationException or FormatException)
+        {
+            return JsonSerializer.Serialize(new { success = false, error = $"Invalid parameters: {ex.Message}" });
         }
     }
 

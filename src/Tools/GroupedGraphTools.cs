@@ -62,7 +62,7 @@ Example: action='add_edges', paramsJson='{""graphId"":1,""edgesJson"":""[{\\""so
     {
         try
         {
-            var paramsDoc = JsonDocument.Parse(paramsJson);
+            using var paramsDoc = JsonDocument.Parse(paramsJson);
             var root = paramsDoc.RootElement;
 
             return action.ToLower() switch
@@ -286,7 +286,7 @@ Example: action='analyze', paramsJson='{""graphId"":1}'")]
     {
         try
         {
-            var paramsDoc = JsonDocument.Parse(paramsJson);
+            using var paramsDoc = JsonDocument.Parse(paramsJson);
             var root = paramsDoc.RootElement;
 
             return action.ToLower() switch

@@ -44,7 +44,7 @@ Example: action='is_hamiltonian', paramsJson='{""graphId"":1}'")]
     {
         try
         {
-            var paramsDoc = JsonDocument.Parse(paramsJson);
+            using var paramsDoc = JsonDocument.Parse(paramsJson);
             var root = paramsDoc.RootElement;
 
             return action.ToLower() switch
