@@ -2365,6 +2365,11 @@ public class GraphAnalyzer
         if (!hasPath)
             return new List<int>();
 
+        // Without edges the start given is a default 0, which need not be a vertex: the path is the
+        // first vertex alone.
+        if (graph.EdgeCount == 0)
+            return graph.Vertices.Take(1).Select(v => v.Id).ToList();
+
         var adjList = new Dictionary<int, List<int>>();
         foreach (var vertex in graph.Vertices)
             adjList[vertex.Id] = [];
@@ -2375,11 +2380,6 @@ public class GraphAnalyzer
             if (!graph.IsDirected)
                 adjList[edge.Target].Add(edge.Source);
         }
-
-        // Without edges the start given is a default 0, which need not be a vertex: the path is the
-        // first vertex alone.
-        if (graph.EdgeCount == 0)
-            return graph.Vertices.Take(1).Select(v => v.Id).ToList();
 
         int start = startVertex ?? graph.Vertices.FirstOrDefault(v => adjList[v.Id].Count > 0)?.Id ?? 0;
 
