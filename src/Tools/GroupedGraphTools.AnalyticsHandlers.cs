@@ -32,7 +32,7 @@ public partial class GroupedGraphTools
     }
 
     // =====================================================================
-    // PREDICTION & SIMILARITY HANDLERS
+    // PREDICTION, SIMILARITY, ANOMALY AND INFLUENCE HANDLERS
     // =====================================================================
 
     private string TopPredictions(JsonElement p)

@@ -7,7 +7,7 @@ namespace IgraphMcp.Tools;
 public partial class GroupedGraphTools
 {
     /// <summary>
-    /// Tool: count_ramsey_colorings - R(3,3) Ramsey number analysis
+    /// Tool: ramsey_count - R(3,3) Ramsey number analysis
     /// </summary>
     private string RamseyCount(JsonElement p)
     {
@@ -22,11 +22,11 @@ public partial class GroupedGraphTools
         var adj = GetAdjacencySet(graph);
         // Vertex ids are sorted so the sample triples are listed in ascending order.
         var vertices = graph.Vertices.Select(v => v.Id).OrderBy(x => x).ToList();
-        var monochromaticEdges = new List<int[]>();
-        var rainbowEdges = new List<int[]>();
-        int totalTriangles = 0;
+        var presentTriples = new List<int[]>();
+        var absentTriples = new List<int[]>();
+        int totalTriples = 0;
 
-        // Check all triangles for monochromatic edges
+        // Check every vertex triple for three present or three absent edges
         for (int i = 0; i < vertices.Count; i++)
         {
             // The indices rise strictly (i < j < k), so each unordered triple is visited exactly
@@ -35,7 +35,7 @@ public partial class GroupedGraphTools
             {
                 for (int k = j + 1; k < vertices.Count; k++)
                 {
-                    totalTriangles++;
+                    totalTriples++;
 
                     int v1 = vertices[i];
                     int v2 = vertices[j];
@@ -48,20 +48,20 @@ public partial class GroupedGraphTools
                     // All three edges present means the triple is a triangle of the graph. All
                     // three absent means it is an independent triple. Both cases are
                     // single-coloured in the two-colouring sense.
-                    bool allMonochromatic = e12 && e23 && e13;
-                    bool allPolychromatic = !e12 && !e23 && !e13;
+                    bool allPresent = e12 && e23 && e13;
+                    bool allAbsent = !e12 && !e23 && !e13;
 
-                    if (allMonochromatic)
-                        monochromaticEdges.Add(new[] { v1, v2, v3 });
-                    if (allPolychromatic)
-                        rainbowEdges.Add(new[] { v1, v2, v3 });
+                    if (allPresent)
+                        presentTriples.Add(new[] { v1, v2, v3 });
+                    if (allAbsent)
+                        absentTriples.Add(new[] { v1, v2, v3 });
                 }
             }
         }
 
         // This is the sum of both single-coloured kinds. totalTriples minus this sum is the number
         // of triples that mix present and absent edges.
-        int totalMonochromatic = monochromaticEdges.Count + rainbowEdges.Count;
+        int totalMonochromatic = presentTriples.Count + absentTriples.Count;
 
         // Only the first 10 triples of each kind are returned as samples, while the counts cover
         // every triple.
@@ -71,21 +71,21 @@ public partial class GroupedGraphTools
             graphId,
             vertices = graph.VertexCount,
             edges = graph.EdgeCount,
-            totalTriangles,
-            monochromaticCount = monochromaticEdges.Count,
-            rainbowCount = rainbowEdges.Count,
+            totalTriangles = totalTriples,
+            monochromaticCount = presentTriples.Count,
+            rainbowCount = absentTriples.Count,
             totalTriangleWithMonoOrPoly = totalMonochromatic,
             hasMonochromatic = totalMonochromatic > 0,
             interpretation = graph.VertexCount >= 6
                 ? $"R(3,3)=6 implies ≥1 monochromatic triangle"
                 : "n<6: may have 0",
-            monochromaticSamples = monochromaticEdges.Take(10).ToList(),
-            rainbowSamples = rainbowEdges.Take(10).ToList()
+            monochromaticSamples = presentTriples.Take(10).ToList(),
+            rainbowSamples = absentTriples.Take(10).ToList()
         });
     }
 
     /// <summary>
-    /// Tool: is_rainbow_triangle - Check if triangle has all 3 distinct colors
+    /// Tool: check_rainbow_triangles - Check if triangles have all 3 distinct colors
     /// </summary>
     private string CheckRainbowTriangles(JsonElement p)
     {
@@ -123,18 +123,18 @@ public partial class GroupedGraphTools
             return JsonSerializer.Serialize(new { success = false, error = $"No edges have attribute '{colorAttr}'. Set edge colors using mcp_igraph_attributes → set_edge_attr first." });
 
         var adj = GetAdjacencySet(graph);
-        var adjIds = graph.Vertices.Select(v => v.Id).OrderBy(x => x).ToList();
+        var vertexIds = graph.Vertices.Select(v => v.Id).OrderBy(x => x).ToList();
         int totalTriangles = 0;
         int monochromatic = 0;
         int bichromatic = 0;
         int rainbow = 0;
         var triangleDetails = new List<object>();
 
-        foreach (var kv in adjIds)
+        foreach (var v in vertexIds)
         {
             // Only neighbours with a larger id are kept, so each triangle is found exactly once,
             // from its smallest vertex. For example, {1,2,3} is counted from 1 only.
-            var neighbors = adj[kv].Where(n => n > kv).ToList();
+            var neighbors = adj[v].Where(n => n > v).ToList();
             for (int i = 0; i < neighbors.Count; i++)
             {
                 for (int j = i + 1; j < neighbors.Count; j++)
@@ -144,9 +144,9 @@ public partial class GroupedGraphTools
                     if (adj[neighbors[i]].Contains(neighbors[j]))
                     {
                         totalTriangles++;
-                        var e1 = (Math.Min(kv, neighbors[i]), Math.Max(kv, neighbors[i]));
+                        var e1 = (Math.Min(v, neighbors[i]), Math.Max(v, neighbors[i]));
                         var e2 = (Math.Min(neighbors[i], neighbors[j]), Math.Max(neighbors[i], neighbors[j]));
-                        var e3 = (Math.Min(kv, neighbors[j]), Math.Max(kv, neighbors[j]));
+                        var e3 = (Math.Min(v, neighbors[j]), Math.Max(v, neighbors[j]));
 
                         var tColors = new HashSet<string>();
                         colorMap.TryGetValue(e1, out var c1);
@@ -161,8 +161,8 @@ public partial class GroupedGraphTools
 
                         int distinctCount = tColors.Count;
                         if (distinctCount == 3) rainbow++;
-                        else if (distinctCount == 2) { bichromatic++; if (triangleDetails.Count < 10) triangleDetails.Add(new { vertices = new[] { kv, neighbors[i], neighbors[j] }, colors = new[] { c1, c2, c3 }, distinctColors = distinctCount }); }
-                        else if (distinctCount == 1) { monochromatic++; if (triangleDetails.Count < 10) triangleDetails.Add(new { vertices = new[] { kv, neighbors[i], neighbors[j] }, colors = new[] { c1, c2, c3 }, distinctColors = distinctCount }); }
+                        else if (distinctCount == 2) { bichromatic++; if (triangleDetails.Count < 10) triangleDetails.Add(new { vertices = new[] { v, neighbors[i], neighbors[j] }, colors = new[] { c1, c2, c3 }, distinctColors = distinctCount }); }
+                        else if (distinctCount == 1) { monochromatic++; if (triangleDetails.Count < 10) triangleDetails.Add(new { vertices = new[] { v, neighbors[i], neighbors[j] }, colors = new[] { c1, c2, c3 }, distinctColors = distinctCount }); }
                     }
                 }
             }
@@ -188,7 +188,7 @@ public partial class GroupedGraphTools
     }
 
     /// <summary>
-    /// Tool: find_monochromatic_subgraph - Find subgraphs with all edges same color
+    /// Tool: find_monochromatic_clique - Find cliques with all edges same color
     /// </summary>
     private string FindMonochromaticClique(JsonElement p)
     {
@@ -394,7 +394,7 @@ public partial class GroupedGraphTools
     }
 
     /// <summary>
-    /// Tool: count_edge_colors_in_subgraphs - Statistics on edge color patterns in subgraphs
+    /// Tool: count_edge_colors_in_triangles - Statistics on edge color patterns in triangles
     /// </summary>
     private string CountEdgeColorsInTriangles(JsonElement p)
     {
@@ -481,7 +481,7 @@ public partial class GroupedGraphTools
     }
 
     /// <summary>
-    /// Tool: find_clique_number_cpsat - Find maximum clique (ω(G)) using OR-Tools CP-SAT
+    /// Tool: clique_number - Find maximum clique (ω(G)) using OR-Tools CP-SAT
     /// </summary>
     private string FindCliqueNumberCpSat(JsonElement p)
     {
@@ -513,7 +513,7 @@ public partial class GroupedGraphTools
     }
 
     /// <summary>
-    /// Tool: find_independence_number_cpsat - Find maximum independent set (α(G)) using OR-Tools CP-SAT
+    /// Tool: independence_number - Find maximum independent set (α(G)) using OR-Tools CP-SAT
     /// </summary>
     private string FindIndependenceNumberCpSat(JsonElement p)
     {
@@ -542,7 +542,7 @@ public partial class GroupedGraphTools
     }
 
     /// <summary>
-    /// Tool: find_chromatic_number_cpsat - Find chromatic number χ(G) using OR-Tools CP-SAT
+    /// Tool: chromatic_number - Find chromatic number χ(G) using OR-Tools CP-SAT
     /// </summary>
     private string FindChromaticNumber(JsonElement p)
     {
@@ -588,7 +588,7 @@ public partial class GroupedGraphTools
     }
 
     /// <summary>
-    /// Tool: find_vertex_cover_number_cpsat - Find vertex cover number τ(G) using OR-Tools CP-SAT
+    /// Tool: vertex_cover_number - Find vertex cover number τ(G) using OR-Tools CP-SAT
     /// </summary>
     private string FindVertexCoverNumber(JsonElement p)
     {

@@ -36,7 +36,7 @@ public partial class GroupedGraphTools
         _analytics = new GraphAnalyticsServices();
     }
 
-    #region VISUALIZATION - Build Tool
+    #region Build Tool
 
     [McpServerTool(Name = "mcp_igraph_build")]
     [Description(@"Tools for building and constructing graphs.
@@ -261,7 +261,7 @@ Example: action='add_edges', paramsJson='{""graphId"":1,""edgesJson"":""[{\\""so
 
     #endregion
 
-    #region VISUALIZATION - Inspect Tool
+    #region Inspect Tool
 
     [McpServerTool(Name = "mcp_igraph_inspect")]
     [Description(@"Tools for inspecting and viewing graph data.
