@@ -1092,7 +1092,7 @@ Example: action='neighbors', paramsJson='{""graphId"":1,""vertexId"":0,""directi
         if (conditions.Count == 0) return true;
 
         bool? result = null;
-        var extraProps = new Dictionary<string, object?>(e.Attributes)
+        var edgeProperties = new Dictionary<string, object?>(e.Attributes)
         {
             ["weight"] = e.Weight,
             ["source"] = e.Source,
@@ -1100,7 +1100,7 @@ Example: action='neighbors', paramsJson='{""graphId"":1,""vertexId"":0,""directi
         };
         foreach (var cond in conditions)
         {
-            var match = EvaluateCondition(null, extraProps, cond);
+            var match = EvaluateCondition(null, edgeProperties, cond);
             if (result == null)
             {
                 result = match;

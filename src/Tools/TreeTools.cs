@@ -168,15 +168,15 @@ Example: action='from_prufer', paramsJson='{""sequence"":[1,1,2],""name"":""From
             sequence.Add(item.GetInt32());
         }
 
-        var nameProp = p.TryGetProperty("name", out var nameEl) ? nameEl.GetString() : "TreeFromPrufer";
+        var name = p.TryGetProperty("name", out var nameEl) ? nameEl.GetString() : "TreeFromPrufer";
 
         var edges = _graphAnalyzer.FromPruferSequence(sequence);
 
         // Create the graph
         var n = sequence.Count + 2;
-        var graph = new IgraphMcp.Models.Graph
+        var graph = new Graph
         {
-            Name = nameProp ?? "TreeFromPrufer",
+            Name = name ?? "TreeFromPrufer",
             IsDirected = false,
             IsWeighted = false,
         };
@@ -189,7 +189,7 @@ Example: action='from_prufer', paramsJson='{""sequence"":[1,1,2],""name"":""From
         var edgeId = 0;
         foreach (var (from, to) in edges)
         {
-            graph.Edges.Add(new IgraphMcp.Models.Edge { Id = edgeId++, Source = from, Target = to });
+            graph.Edges.Add(new Edge { Id = edgeId++, Source = from, Target = to });
         }
 
         _graphStore.AddGraph(graph);
