@@ -67,7 +67,7 @@ public partial class GroupedGraphTools
     /// <summary>
     /// Greedy vertex coloring (upper bound for χ).
     /// </summary>
-    private Dictionary<int, int> GreedyColoring(Models.Graph graph, Dictionary<int, HashSet<int>> adjSet)
+    private Dictionary<int, int> GreedyColoring(Graph graph, Dictionary<int, HashSet<int>> adjSet)
     {
         var coloring = new Dictionary<int, int>();
         // Vertices are coloured in descending degree order, which tends to use fewer colours than
@@ -232,7 +232,7 @@ public partial class GroupedGraphTools
     /// For directed graphs only Source→Target is recorded, so adjacency checks on a directed graph
     /// are one-way.
     /// </summary>
-    private Dictionary<int, HashSet<int>> GetAdjacencySet(Models.Graph graph)
+    private Dictionary<int, HashSet<int>> GetAdjacencySet(Graph graph)
     {
         var adjSet = new Dictionary<int, HashSet<int>>();
         foreach (var v in graph.Vertices)
@@ -252,7 +252,7 @@ public partial class GroupedGraphTools
     /// Builds a lookup dictionary for O(1) edge ID retrieval.
     /// This is O(m) to build but enables constant-time lookups afterward.
     /// </summary>
-    private Dictionary<(int, int), int> BuildEdgeLookup(Models.Graph graph)
+    private Dictionary<(int, int), int> BuildEdgeLookup(Graph graph)
     {
         var lookup = new Dictionary<(int, int), int>();
         foreach (var edge in graph.Edges)
