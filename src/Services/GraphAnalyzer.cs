@@ -368,7 +368,7 @@ public class GraphAnalyzer
             }
 
             // Uses reachable vertices only: count/sum. A vertex that reaches nothing scores 0.
-            closeness[vertex.Id] = count > 0 ? (double)count / sum : 0;
+            closeness[vertex.Id] = count > 0 ? count / sum : 0;
         }
 
         return CreateCentralityResult("Closeness", closeness);
