@@ -16,12 +16,10 @@ public class TreeDecompositionService
             return new TreeDecompositionResult { TreeWidth = 0, IsValid = true };
         }
 
-
         var adj = BuildAdjacencyDict(graph);
         var bags = new List<HashSet<int>>();
         var parentlessBags = new List<int>();
         var treeEdges = new List<(int, int)>();
-
 
         var remaining = adj.Keys.ToHashSet();
         var treeWidth = 0;
@@ -44,7 +42,6 @@ public class TreeDecompositionService
             // vertices gives width 2.
             treeWidth = Math.Max(treeWidth, bag.Count);
 
-
             // Every earlier bag still without a parent that holds v gets the new bag as parent: v is
             // the first of that bag's other vertices to be eliminated, and the fill-in put the rest
             // of them into the new bag as well.
@@ -54,7 +51,6 @@ public class TreeDecompositionService
                 parentlessBags.Remove(child);
             }
             parentlessBags.Add(bagIndex);
-
 
             // Fill-in edges turn the remaining neighbours into a clique, so later bags see the
             // edges the elimination of v implies; skipping this would let bags miss edges and
@@ -89,18 +85,12 @@ public class TreeDecompositionService
             Method = "MinDegree"
         };
 
-
         // IsValid is recomputed rather than trusted, since the heuristic's tree edges are checked
         // against coverage and connectivity here.
         result.IsValid = ValidateDecomposition(graph, result);
 
         return result;
     }
-
-
-
-
-
 
     /// <summary>
     /// Same elimination scheme as min-degree, but picks the vertex whose remaining neighbours lack
@@ -166,7 +156,6 @@ public class TreeDecompositionService
             bags.Add(bag);
             treeWidth = Math.Max(treeWidth, bag.Count);
 
-
             // As in min-degree: the new bag is the parent of every parentless earlier bag holding
             // the eliminated vertex.
             foreach (var child in parentlessBags.Where(b => bags[b].Contains(bestVertex)).ToList())
@@ -175,7 +164,6 @@ public class TreeDecompositionService
                 parentlessBags.Remove(child);
             }
             parentlessBags.Add(bagIndex);
-
 
             for (var i = 0; i < neighbors2.Count; i++)
             {
@@ -210,9 +198,6 @@ public class TreeDecompositionService
         return result;
     }
 
-
-
-
     /// <summary>
     /// Both heuristics run every time; on equal width the min-degree result is returned.
     /// </summary>
@@ -224,8 +209,6 @@ public class TreeDecompositionService
         return minFill.TreeWidth < minDegree.TreeWidth ? minFill : minDegree;
     }
 
-
-
     public TreeWidthBounds GetTreeWidthBounds(Graph graph)
     {
         if (graph.VertexCount == 0)
@@ -233,13 +216,11 @@ public class TreeDecompositionService
             return new TreeWidthBounds { LowerBound = 0, UpperBound = 0 };
         }
 
-
         var minDegreeResult = ComputeTreeDecomposition(graph);
         var minFillResult = ComputeTreeDecompositionMinFill(graph);
 
         // Either elimination gives a valid width, so the smaller is the tighter upper bound.
         var upperBound = Math.Min(minDegreeResult.TreeWidth, minFillResult.TreeWidth);
-
 
         var lowerBound = ComputeLowerBound(graph);
 
@@ -252,12 +233,6 @@ public class TreeDecompositionService
         };
     }
 
-
-
-
-
-
-
     /// <summary>
     /// Takes the maximum of several lower bounds on tree-width; each alone is sound, so the maximum
     /// is too.
@@ -266,28 +241,18 @@ public class TreeDecompositionService
     {
         var lb = 0;
 
-
-
         // Min over the adjacency list; an empty graph is not guarded here, so callers must reject
         // VertexCount 0 first, as GetTreeWidthBounds does.
         var minDegreeInGraph = graph.GetAdjacencyList().Values.Min(n => n.Count);
         lb = Math.Max(lb, minDegreeInGraph);
 
-
         var degeneracy = ComputeDegeneracy(graph);
         lb = Math.Max(lb, degeneracy);
-
-
-
-
 
         var maxCliqueEstimate = FindMaxCliqueSizeLowerBound(graph);
         // A clique of size k forces a bag of size k, giving width at least k - 1: a triangle gives
         // 2.
         lb = Math.Max(lb, maxCliqueEstimate - 1);
-
-
-
 
         // Graphs with a K4 minor have tree-width at least 3; the vertex check skips the minor
         // search on graphs of four or fewer vertices.
@@ -298,9 +263,6 @@ public class TreeDecompositionService
 
         return lb;
     }
-
-
-
 
     /// <summary>
     /// Repeatedly removes a minimum-degree vertex and returns the largest such minimum seen,
@@ -340,8 +302,6 @@ public class TreeDecompositionService
         return maxMinDegree;
     }
 
-
-
     /// <summary>
     /// Greedy clique growth from at most the first 20 vertices, so the result is a lower bound on
     /// the largest clique, not its exact size.
@@ -352,7 +312,6 @@ public class TreeDecompositionService
         var adjSets = adjList.ToDictionary(kv => kv.Key, kv => kv.Value.ToHashSet());
 
         var maxClique = 0;
-
 
         foreach (var v in adjList.Keys.Take(Math.Min(20, adjList.Count)))
         {
@@ -386,7 +345,6 @@ public class TreeDecompositionService
         return maxClique;
     }
 
-
     /// <summary>
     /// Walks the decomposition tree from bag 0 and rebuilds it from leaf, introduce, forget and
     /// join nodes; node ids equal positions in the nodes list.
@@ -401,7 +359,6 @@ public class TreeDecompositionService
         var niceDecomp = new NiceTreeDecomposition();
         var nodes = new List<NiceTreeNode>();
         var nodeId = 0;
-
 
         var treeAdj = new Dictionary<int, List<int>>();
         for (var i = 0; i < decomp.Bags.Count; i++)
@@ -440,19 +397,15 @@ public class TreeDecompositionService
                 return CreateTransitionChain(nodes, childBag, bag, childRoot, ref nodeId);
             }
 
-
-
             // Children are converted before the join so each subtree's nodes already exist when
             // the join refers to them.
             var childRoots = children.Select(c => DfsConvert(c, bagIdx)).ToList();
             var childBags = children.Select(c => decomp.Bags[c]).ToList();
 
-
             return CreateJoinTree(nodes, childRoots, childBags, bag, ref nodeId);
         }
 
         var root = DfsConvert(0, -1);
-
 
         // Forgetting every vertex of the root bag leaves the final root with an empty bag.
         root = CreateForgetChain(nodes, decomp.Bags[0], [], root, ref nodeId);
@@ -482,7 +435,6 @@ public class TreeDecompositionService
             // Post-increment returns the id just used and advances the counter for the next node.
             return nodeId++;
         }
-
 
         nodes.Add(new NiceTreeNode
         {
@@ -545,7 +497,6 @@ public class TreeDecompositionService
         var forgotten = CreateForgetChain(nodes, from, from.Intersect(to).ToHashSet(),
             child, ref nodeId);
 
-
         var toIntroduce = to.Except(from).ToList();
         var currentBag = from.Intersect(to).ToHashSet();
         var currentNode = forgotten;
@@ -583,7 +534,6 @@ public class TreeDecompositionService
             stabilized.Add(stabilizedRoot);
         }
 
-
         // Children are joined pairwise in rounds; an odd one carries to the next round, so 5
         // children need 4 joins over 3 rounds.
         while (stabilized.Count > 1)
@@ -613,7 +563,6 @@ public class TreeDecompositionService
         return stabilized[0];
     }
 
-
     /// <summary>
     /// Checks the three tree-decomposition rules: every vertex covered, every edge inside some bag,
     /// and the bags holding each vertex connected in the tree.
@@ -627,15 +576,11 @@ public class TreeDecompositionService
 
         var allVertices = graph.Vertices.Select(v => v.Id).ToHashSet();
 
-
-
-
         var allInBags = decomp.Bags.SelectMany(b => b).ToHashSet();
         if (!allVertices.All(v => allInBags.Contains(v)))
         {
             return false;
         }
-
 
         foreach (var edge in graph.Edges)
         {
@@ -645,9 +590,6 @@ public class TreeDecompositionService
                 return false;
             }
         }
-
-
-
 
         // Connectivity uses only tree edges whose both ends hold v; a BFS that reaches fewer bags
         // than hold v means those bags are split.
@@ -676,7 +618,6 @@ public class TreeDecompositionService
                     }
                 }
 
-
                 var visited = new HashSet<int> { bagsWithV.First() };
                 var queue = new Queue<int>();
                 queue.Enqueue(bagsWithV.First());
@@ -703,15 +644,11 @@ public class TreeDecompositionService
         return true;
     }
 
-
-
     public (int TreeWidth, List<HashSet<int>> Bags) ComputeTreeWidth(Graph graph)
     {
         var result = ComputeTreeDecomposition(graph);
         return (result.TreeWidth, result.Bags);
     }
-
-
 
     /// <summary>
     /// The answer is one-sided: true is proven by the returned decomposition, but false only means
@@ -719,7 +656,6 @@ public class TreeDecompositionService
     /// </summary>
     public (bool Result, TreeDecompositionResult? Decomposition) HasTreeWidthAtMost(Graph graph, int k)
     {
-
 
         var result = ComputeBestTreeDecomposition(graph);
 
@@ -730,7 +666,6 @@ public class TreeDecompositionService
 
         return (false, null);
     }
-
 
     /// <summary>
     /// A graph with n - 1 edges is a tree exactly when it is connected, so a single BFS finishes
@@ -743,13 +678,11 @@ public class TreeDecompositionService
             return (true, "Empty graph is trivially a tree");
         }
 
-
         var expectedEdges = graph.VertexCount - 1;
         if (graph.EdgeCount != expectedEdges)
         {
             return (false, $"Edge count {graph.EdgeCount} ≠ n-1 = {expectedEdges}");
         }
-
 
         var visited = new HashSet<int>();
         var queue = new Queue<int>();
@@ -777,11 +710,9 @@ public class TreeDecompositionService
         return (true, "Connected with n-1 edges - graph is a tree (tree-width = 1)");
     }
 
-
     public (bool IsSeriesParallel, string Reason) IsSeriesParallel(Graph graph)
     {
         var bounds = GetTreeWidthBounds(graph);
-
 
         // Tree-width at most 2 is taken to mean series-parallel; only when the heuristics give
         // more than 2 does the K4-minor search run.
@@ -789,10 +720,6 @@ public class TreeDecompositionService
         {
             return (true, $"Tree-width ≤ 2 (upper bound = {bounds.UpperBound})");
         }
-
-
-
-
 
         var hasK4Minor = HasK4Minor(graph);
         if (!hasK4Minor)
@@ -802,7 +729,6 @@ public class TreeDecompositionService
 
         return (false, "Contains K₄ minor - tree-width ≥ 3");
     }
-
 
     public bool HasK4Minor(Graph graph)
     {
@@ -835,10 +761,6 @@ public class TreeDecompositionService
         return k4;
     }
 
-
-
-
-
     /// <summary>
     /// Upper estimate of path-width: the best of BFS orders from up to five start vertices and of
     /// the min-degree order forward and reversed.
@@ -852,7 +774,6 @@ public class TreeDecompositionService
 
         var vertices = graph.Vertices.Select(v => v.Id).ToList();
 
-
         var minPathWidth = int.MaxValue;
 
         foreach (var start in vertices.Take(Math.Min(5, vertices.Count)))
@@ -861,10 +782,6 @@ public class TreeDecompositionService
             var pathWidth = ComputePathWidthFromOrder(graph, order);
             minPathWidth = Math.Min(minPathWidth, pathWidth);
         }
-
-
-
-
 
         var minDegreeOrder = MinDegreeOrder(graph);
         var mdWidth = ComputePathWidthFromOrder(graph, minDegreeOrder);
@@ -925,8 +842,6 @@ public class TreeDecompositionService
             }
         }
 
-
-
         // Vertices in other components are appended in vertex-list order so every order covers the
         // whole graph.
         foreach (var v in graph.Vertices.Select(x => x.Id))
@@ -959,7 +874,6 @@ public class TreeDecompositionService
 
         return order;
     }
-
 
     /// <summary>
     /// Edges are stored both ways, so directed input is treated as undirected; an edge endpoint
