@@ -671,7 +671,7 @@ public class TreeDecompositionService
     /// A graph with n - 1 edges is a tree exactly when it is connected, so a single BFS finishes
     /// the check once the count matches.
     /// </summary>
-    public (bool IsSeriesParallel, string Reason) IsTree(Graph graph)
+    public (bool IsTree, string Reason) IsTree(Graph graph)
     {
         if (graph.VertexCount == 0)
         {
