@@ -546,7 +546,7 @@ public class AnomalyDetectionService
             return null;
         
         // Compute local reachability density (inverse of average distance to neighbors)
-        var lrd_v = ComputeLocalReachabilityDensity(vertexId, neighbors, allFeatures);
+        var lrdV = ComputeLocalReachabilityDensity(vertexId, neighbors, allFeatures);
         
         // Compute LRD for neighbors that have enough neighbors themselves
         var neighborLRDs = new List<double>();
@@ -560,15 +560,15 @@ public class AnomalyDetectionService
         }
         
         // No neighbour was well-connected enough to compare against, so no score is produced.
-        if (neighborLRDs.Count == 0 || lrd_v < 1e-10)
+        if (neighborLRDs.Count == 0 || lrdV < 1e-10)
             return null;
         
         // LOF = average(LRD(neighbors)) / LRD(v)
         // LOF > 1 indicates outlier
         var avgNeighborLRD = neighborLRDs.Average();
         // Above 1 means v's features lie farther from its neighbours than theirs do from their own
-        // neighbours. Example: neighbour average 0.8 and lrd_v 0.4 gives 2.0.
-        var lof = avgNeighborLRD / lrd_v;
+        // neighbours. Example: neighbour average 0.8 and lrdV 0.4 gives 2.0.
+        var lof = avgNeighborLRD / lrdV;
         
         return new VertexAnomalyScore
         {
@@ -578,7 +578,7 @@ public class AnomalyDetectionService
             {
                 ["Degree"] = vFeatures.Degree,
                 ["ClusteringCoeff"] = vFeatures.ClusteringCoeff,
-                ["LocalReachabilityDensity"] = lrd_v,
+                ["LocalReachabilityDensity"] = lrdV,
                 ["LOF"] = lof
             },
             Reason = $"LOF={lof:F2} (>1 indicates outlier)"

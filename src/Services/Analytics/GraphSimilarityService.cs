@@ -426,12 +426,12 @@ public class GraphSimilarityService
 
             if (mappedU.HasValue && mappedW.HasValue)
             {
-                var (a, b_val) = (Math.Min(mappedU.Value, mappedW.Value), Math.Max(mappedU.Value, mappedW.Value));
+                var (a, b) = (Math.Min(mappedU.Value, mappedW.Value), Math.Max(mappedU.Value, mappedW.Value));
                 if (adj2[mappedU.Value].Contains(mappedW.Value))
                 {
                     // edges2 records the g2 edges preserved by the mapping. The later pass charges
                     // eInsert for every g2 edge not recorded here.
-                    edges2.Add((a, b_val));
+                    edges2.Add((a, b));
                 }
                 else
                 {
